@@ -95,7 +95,7 @@ public sealed class TintaWindow : Window
         {
             case ViewState.Pair: Pair(s, t); break;
             case ViewState.Sign: Sign(s, t); break;
-            case ViewState.Pin: Pin(s, t, false); break;
+            case ViewState.EnterPin: Pin(s, t, false); break;
             case ViewState.Signing: Signing(s, t); break;
             case ViewState.Done: Done(s, t); break;
             case ViewState.Cancelled:
@@ -185,7 +185,7 @@ public sealed class TintaWindow : Window
         s.Children.Add(Ui.T(bad ? UiText.PinWrong(_m.PinTriesLeft) : UiText.PinTries(_m.PinTriesLeft),
             bad ? p.Err : p.Fg2, 12, wrap: true));
         if (bad)
-            Foot(s, p, Ui.Btn("Prekliči", p, false, Dismiss, "Esc"), Ui.Btn("Poskusi znova", p, true, _m.Retry));
+            Foot(s, p, Ui.Btn("Prekliči", p, false, Dismiss, "Esc"), Ui.Btn("Poskusi znova", p, true, _m.Again));
         else
             Foot(s, p, Ui.Btn("Prekliči", p, false, Dismiss, "Esc"), Confirm("Podpiši", p, true));
         // Focus is posted so it runs after the new content is attached to the window; focusing a
@@ -497,7 +497,7 @@ public sealed class TintaWindow : Window
             // On the PIN screen the click always goes through, because the PIN itself is read by
             // the ConfirmClicked handler through PinText; on the pair and sign screens it is gated
             // on the model's CanConfirm as well as the button's enabled state.
-            if (_m.State == ViewState.Pin || _m.CanConfirm)
+            if (_m.State == ViewState.EnterPin || _m.CanConfirm)
                 ConfirmClicked?.Invoke();
         });
         _confirm.IsDefault = def;

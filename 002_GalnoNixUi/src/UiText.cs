@@ -82,7 +82,7 @@ public static class UiText
     {
         SignOutcome.Signed => "podpisano",
         SignOutcome.Revoked => "preklican",
-        SignOutcome.Failed => "napaka",
+        SignOutcome.Error => "napaka",
         _ => "poslano",
     };
 

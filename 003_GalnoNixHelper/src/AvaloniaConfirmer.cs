@@ -24,7 +24,7 @@ public sealed class AvaloniaConfirmer(IWindowUi ui, LastUsedCertificates lastUse
         // A missing NotAfter becomes MaxValue, so the option never appears expired.
         var suitable = new CertOption(PageChoice, signer, issuer,
                                       notAfter ?? DateTimeOffset.MaxValue,
-                                      onCard ? CertKind.Card : CertKind.Stored);
+                                      onCard ? CertKind.Hardware : CertKind.Store, null);
         // Only the single page option is offered; any non-null pick counts as consent, whatever id
         // comes back.
         return ui.AskSign(new SignView(origin, document, fp, signer, issuer) { Documents = r.Documents },
@@ -36,18 +36,18 @@ public sealed class AvaloniaConfirmer(IWindowUi ui, LastUsedCertificates lastUse
         var answer = ui.AskPairing(origin);
         // Only a one-time pairing is remembered; any other answer leaves later listing questions
         // in place.
-        if (answer == PairAnswer.Once) _paired[origin] = true;   //the listing question for this page is then skipped
+        if (answer == PairAnswer.Allow) _paired[origin] = true;   //the listing question for this page is then skipped
         return answer;
     }
 
-    public bool ConfirmPairing(string origin) => AskPairing(origin) == PairAnswer.Once;
+    public bool ConfirmPairing(string origin) => AskPairing(origin) == PairAnswer.Allow;
 
     public bool ConfirmListing(string origin)
     {
         // The memo is never cleared, so an origin stays paired for as long as this confirmer
         // lives.
         if (_paired.ContainsKey(origin)) return true;   //pairing follows in the same pass, no second question
-        if (ui.AskListing(origin) != PairAnswer.Once) return false;
+        if (ui.AskListing(origin) != PairAnswer.Allow) return false;
         _paired[origin] = true;                          //and that pairing question is then skipped
         return true;
     }

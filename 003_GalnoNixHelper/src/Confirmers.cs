@@ -17,7 +17,7 @@ public interface IConfirmer
     bool ConfirmListing(string origin);
     /// <summary>The pairing choice (authorization.md PAIR-1). A confirmer that only knows yes/no
     /// answers through ConfirmPairing.</summary>
-    PairAnswer AskPairing(string origin) => ConfirmPairing(origin) ? PairAnswer.Once : PairAnswer.No;
+    PairAnswer AskPairing(string origin) => ConfirmPairing(origin) ? PairAnswer.Allow : PairAnswer.Deny;
 }
 
 /// <summary>Told how a signature ended (port.md).</summary>

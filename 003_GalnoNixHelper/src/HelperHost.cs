@@ -19,6 +19,8 @@ namespace GalnoNix.Helper;
 /// </summary>
 public sealed class HelperHost
 {
+    public const string Name = Brand.Product;
+
     public const int MaxBody = 64 * 1024;
 
     public const int MaxBatch = 500;
@@ -74,10 +76,10 @@ public sealed class HelperHost
             // An unpaired origin may still reach /v1/hello and /v1/pair, so a page can discover
             // the helper and ask to pair; every other path answers 403 with "not_paired", and a
             // denied origin gets a bare 403 with no body.
-            if (decision == OriginDecision.Deny || (decision == OriginDecision.Unknown && !discovery))
+            if (decision == OriginDecision.Refused || (decision == OriginDecision.NeedsPairing && !discovery))
             {
                 ctx.Response.StatusCode = StatusCodes.Status403Forbidden;
-                if (decision == OriginDecision.Unknown)
+                if (decision == OriginDecision.NeedsPairing)
                 {
                     await ctx.Response.WriteAsJsonAsync(new { error = "not_paired" });
                 }
@@ -125,13 +127,13 @@ public sealed class HelperHost
             arch = System.Runtime.InteropServices.RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant(),
             routes = routes.Select(r => r.Name),
             features = confirmer is IChooser ? new[] { "result", "choose", "batch" } : new[] { "result", "batch" },
-            paired = OriginPolicy.Decide(ctx.Request.Headers.Origin, options) == OriginDecision.Allow
+            paired = OriginPolicy.Decide(ctx.Request.Headers.Origin, options) == OriginDecision.Allowed
         }));
 
         app.MapPost("/v1/pair", (HttpContext ctx) =>
         {
             string origin = (string)ctx.Items["origin"]!;
-            if (OriginPolicy.Decide(origin, options) == OriginDecision.Allow)
+            if (OriginPolicy.Decide(origin, options) == OriginDecision.Allowed)
             {
                 return Results.Json(new { paired = true });
             }
@@ -186,7 +188,7 @@ public sealed class HelperHost
             return Results.Json(new { paired = true });
         });
 
-        app.MapPost("/v1/certificates", (HttpContext ctx, CertificatesRequest req) =>
+        app.MapPost("/v1/certificates", (HttpContext ctx, CertificatesRequest? req) =>
         {
             string origin = (string)ctx.Items["origin"]!;
 
@@ -267,7 +269,7 @@ public sealed class HelperHost
             // The allow-list only grants listing when it is switched on, while an explicit consent
             // counts regardless; stored origins are normalised before comparing because they may
             // have been saved in another form.
-            return (options.AllowListEnabled && OriginPolicy.Decide(origin, options) == OriginDecision.Allow)
+            return (options.AllowListEnabled && OriginPolicy.Decide(origin, options) == OriginDecision.Allowed)
                 || options.ListingConsentOrigins.Any(o => OriginPolicy.Normalise(o) == origin);
         }
     }
@@ -462,7 +464,7 @@ public sealed class HelperHost
                     cert.GetNameInfo(X509NameType.SimpleName, false),
                     cert.GetNameInfo(X509NameType.SimpleName, true),
                     new DateTimeOffset(cert.NotAfter.ToUniversalTime()),
-                    entry.Route is "pkcs11" or "macos-token" ? CertKind.WithPin : CertKind.NoPin,
+                    entry.Route is "pkcs11" or "macos-token" ? CertKind.Hardware : CertKind.Store,
                     why));
             }
         }

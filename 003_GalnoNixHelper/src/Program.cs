@@ -17,6 +17,8 @@ static bool PortFree(int p)
     catch (System.Net.Sockets.SocketException) { return false; }
 }
 
+return Run(args);
+
 int Run(string[] args)
 {
     // --dev only matters as a flag; it turns off the single-copy check and is passed on to

@@ -114,7 +114,7 @@ public static class SingleInstance
                 var hello = r.Content.ReadFromJsonAsync<Hello>().GetAwaiter().GetResult();
                 // A success answer from another product, or one with an unparsable version, is
                 // skipped.
-                if (hello?.product == "TintaSign" && Version.TryParse(hello.helperVersion, out var v))
+                if (hello?.client == "TintaSign" && Version.TryParse(hello.version, out var v))
                     found.Add(v);
             }
             catch (Exception) { }
@@ -139,8 +139,8 @@ public static class SingleInstance
     }
 
     /// <summary>
-    /// A field missing from the JSON leaves its property null, which fails the check on product or
+    /// A field missing from the JSON leaves its property null, which fails the check on client or
     /// version.
     /// </summary>
-    private sealed record Hello(string product, string helperVersion);
+    private sealed record Hello(string client, string version);
 }

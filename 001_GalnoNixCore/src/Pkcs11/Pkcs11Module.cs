@@ -6,12 +6,12 @@ namespace GalnoNix.Core.Pkcs11;
 /// <summary>
 /// Minimal PKCS#11 v2.x binding: just enough to find certificates and
 /// private keys on a token/smart card and produce a signature.
-/// CK_ULONG values are marshalled as 32-bit <c>uint</c>.
+/// CK_ULONG values are marshalled as 32 bits on Windows and 64 bits elsewhere (CK_ULONG).
 /// </summary>
 public sealed partial class Pkcs11Module : IDisposable {
     /// <summary>
     /// Return codes, object classes, attributes, mechanisms and flags from the PKCS#11 v2.x
-    /// headers, all held in 32-bit CK_ULONG form.
+    /// headers, all held as 32-bit values whatever the width of CK_ULONG.
     /// </summary>
     public const uint CKR_OK = 0x00000000;
     public const uint CKR_CRYPTOKI_ALREADY_INITIALIZED = 0x00000191;
@@ -52,7 +52,7 @@ public sealed partial class Pkcs11Module : IDisposable {
     public const uint CKU_USER = 1;
 
     /// <summary>Width in bytes of CK_ULONG as marshalled by this binding.</summary>
-    public static int CkUlongSize => 4;
+    public static int CkUlongSize => sizeof(CK_ULONG);
 
     readonly nint _lib;
     readonly unsafe nint* _fn;
@@ -65,7 +65,7 @@ public sealed partial class Pkcs11Module : IDisposable {
 
     unsafe Pkcs11Module(string path, nint lib, nint* fn) { Path = path; _lib = lib; _fn = fn; }
 
-    static uint Rv(uint v) => v;
+    static uint Rv(CK_ULONG v) => (uint)v;
 
     /// <summary>
     /// Converts any code other than CKR_OK into a Pkcs11Exception that carries the function name.
@@ -76,28 +76,28 @@ public sealed partial class Pkcs11Module : IDisposable {
 
     // ---- Structs ---------------------------------------------------------
 
-    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    [StructLayout(LayoutKind.Sequential, Pack = StructPack)]
     struct CK_C_INITIALIZE_ARGS {
         public nint CreateMutex, DestroyMutex, LockMutex, UnlockMutex;
-        public uint flags;
+        public CK_ULONG flags;
         public nint pReserved;
     }
 
-    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    [StructLayout(LayoutKind.Sequential, Pack = StructPack)]
     struct CK_ATTRIBUTE {
-        public uint type;
+        public CK_ULONG type;
         public nint pValue;
-        public uint ulValueLen;
+        public CK_ULONG ulValueLen;
     }
 
-    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    [StructLayout(LayoutKind.Sequential, Pack = StructPack)]
     struct CK_MECHANISM {
-        public uint mechanism;
+        public CK_ULONG mechanism;
         public nint pParameter;
-        public uint ulParameterLen;
+        public CK_ULONG ulParameterLen;
     }
 
-    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    [StructLayout(LayoutKind.Sequential, Pack = StructPack)]
     unsafe struct CK_TOKEN_INFO {
         /// <summary>
         /// The label is a fixed 32-byte field, padded by the token rather than terminated.
@@ -106,10 +106,10 @@ public sealed partial class Pkcs11Module : IDisposable {
         public fixed byte manufacturerID[32];
         public fixed byte model[16];
         public fixed byte serialNumber[16];
-        public uint flags;
-        public uint ulMaxSessionCount, ulSessionCount, ulMaxRwSessionCount, ulRwSessionCount;
-        public uint ulMaxPinLen, ulMinPinLen, ulTotalPublicMemory, ulFreePublicMemory;
-        public uint ulTotalPrivateMemory, ulFreePrivateMemory;
+        public CK_ULONG flags;
+        public CK_ULONG ulMaxSessionCount, ulSessionCount, ulMaxRwSessionCount, ulRwSessionCount;
+        public CK_ULONG ulMaxPinLen, ulMinPinLen, ulTotalPublicMemory, ulFreePublicMemory;
+        public CK_ULONG ulTotalPrivateMemory, ulFreePrivateMemory;
         public ushort hwVersion, fwVersion;
         public fixed byte utcTime[16];
     }

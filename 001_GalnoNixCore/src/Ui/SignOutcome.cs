@@ -1,5 +1,8 @@
 namespace GalnoNix.Core.Ui;
 
+/// <summary>How a signature ended, as far as the page reported it.</summary>
+public enum SignOutcome { Sent, Signed, Revoked, Error }
+
 public sealed record SignResult(SignOutcome Outcome, string Message);
 
 public static class SignOutcomes
