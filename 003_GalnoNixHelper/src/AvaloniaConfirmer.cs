@@ -34,7 +34,7 @@ public sealed class AvaloniaConfirmer(IWindowUi ui, LastUsedCertificates lastUse
     public PairAnswer AskPairing(string origin)
     {
         var answer = ui.AskPairing(origin);
-        // Only a one-time pairing is remembered; any other answer leaves later listing questions
+        // Only an allowed pairing is remembered; any other answer leaves later listing questions
         // in place.
         if (answer == PairAnswer.Allow) _paired[origin] = true;   //the listing question for this page is then skipped
         return answer;

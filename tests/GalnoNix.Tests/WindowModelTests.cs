@@ -101,6 +101,9 @@ public sealed class WindowModelTests
         _m.Picked("Eva Kranjc", "Izdajatelj");
         _m.PrepareFailed(new SignResult(SignOutcome.Revoked, "preklican 1. 3."));
         Assert.Equal((WindowState.Error, ErrorKind.Revoked, "preklican 1. 3.", "Eva Kranjc"), (_m.State, _m.Error, _m.Message, _m.Sign!.Signer));
+        _m.Again();
+        _m.Close();
+        Assert.True(_m.AgainRequested);
 
         _m.Close(); ConfirmSign(); _m.Proceed("AB12 CD34"); _m.Signed();
         _m.PrepareFailed(new SignResult(SignOutcome.Revoked, ""));
