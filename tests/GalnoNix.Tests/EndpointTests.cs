@@ -40,18 +40,24 @@ public sealed class EndpointTests(OpenHelper h) : IClassFixture<OpenHelper>
         return (string)(await h.Post("/v1/certificates", origin)).Body!["certificates"]![0]!["id"]!;
     }
 
+    /// <summary>Lists (with consent), then signs one document, confirmed with the PIN.</summary>
+    private async Task<(HttpStatusCode Status, System.Text.Json.Nodes.JsonNode? Body, byte[] Tbs)> SignOne(string origin, byte[] doc, string label)
+    {
+        var id = await CertificateId(origin);
+        var tbs = h.SignedAttributes(doc);
+        h.Answer("d", Tokens.Pin);
+        var (status, body) = await h.Post("/v1/sign", origin, new
+        {
+            certificateId = id, hashAlgorithm = "SHA-256", toBeSigned = Convert.ToBase64String(tbs),
+            documentSha256 = Convert.ToHexString(SHA256.HashData(doc)), documentLabel = label,
+        });
+        return (status, body, tbs);
+    }
+
     [Fact]
     public async Task OneDocumentIsSignedAfterConfirmAndPin()
     {
-        var id = await CertificateId("https://sign.example.si");
-        var doc = "pogodba"u8.ToArray();
-        var tbs = h.SignedAttributes(doc);
-        h.Answer("d", Tokens.Pin);
-        var (status, body) = await h.Post("/v1/sign", "https://sign.example.si", new
-        {
-            certificateId = id, hashAlgorithm = "SHA-256", toBeSigned = Convert.ToBase64String(tbs),
-            documentSha256 = Convert.ToHexString(SHA256.HashData(doc)), documentLabel = "Pogodba.pdf",
-        });
+        var (status, body, tbs) = await SignOne("https://sign.example.si", "pogodba"u8.ToArray(), "Pogodba.pdf");
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.True(h.Verifies(tbs, (string?)body!["signature"]));
     }
@@ -80,14 +86,7 @@ public sealed class EndpointTests(OpenHelper h) : IClassFixture<OpenHelper>
     [Fact]
     public async Task AResultIsTakenOnceAndOnlyFromItsOrigin()
     {
-        var id = await CertificateId("https://result.example.si");
-        var doc = "racun"u8.ToArray();
-        h.Answer("d", Tokens.Pin);
-        var (_, signed) = await h.Post("/v1/sign", "https://result.example.si", new
-        {
-            certificateId = id, hashAlgorithm = "SHA-256", toBeSigned = Convert.ToBase64String(h.SignedAttributes(doc)),
-            documentSha256 = Convert.ToHexString(SHA256.HashData(doc)), documentLabel = "Racun.pdf",
-        });
+        var (_, signed, _) = await SignOne("https://result.example.si", "racun"u8.ToArray(), "Racun.pdf");
         var report = new { sessionId = (string?)signed!["sessionId"], outcome = "signed" };
         Assert.Equal(HttpStatusCode.OK, (await h.Post("/v1/result", "https://result.example.si", report)).Status);
         Assert.Equal(HttpStatusCode.Conflict, (await h.Post("/v1/result", "https://result.example.si", report)).Status);
