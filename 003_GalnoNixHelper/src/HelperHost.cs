@@ -69,7 +69,7 @@ public sealed class HelperHost
         app.Use(async (ctx, next) =>
         {
             string origin = ctx.Request.Headers.Origin.ToString();
-            var decision = OriginPolicy.Decide(origin, options);
+            var decision = Decide(origin);
             string path = ctx.Request.Path.Value ?? "";
             bool discovery = path is "/v1/hello" or "/v1/pair";
 
@@ -127,13 +127,13 @@ public sealed class HelperHost
             arch = System.Runtime.InteropServices.RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant(),
             routes = routes.Select(r => r.Name),
             features = confirmer is IChooser ? new[] { "result", "choose", "batch" } : new[] { "result", "batch" },
-            paired = OriginPolicy.Decide(ctx.Request.Headers.Origin, options) == OriginDecision.Allowed
+            paired = Decide(ctx.Request.Headers.Origin) == OriginDecision.Allowed
         }));
 
         app.MapPost("/v1/pair", (HttpContext ctx) =>
         {
             string origin = (string)ctx.Items["origin"]!;
-            if (OriginPolicy.Decide(origin, options) == OriginDecision.Allowed)
+            if (Decide(origin) == OriginDecision.Allowed)
             {
                 return Results.Json(new { paired = true });
             }
@@ -259,6 +259,15 @@ public sealed class HelperHost
         // The list of recently signed documents is what has a signature to write its
         // result next to.
         Sessions.Reported += (id, r) => Recent.SetOutcome(id, r.Outcome);
+    }
+
+    /// <summary>The origin policy, read under the options lock that pairing and blocking write under.</summary>
+    private OriginDecision Decide(string origin)
+    {
+        lock (options)
+        {
+            return OriginPolicy.Decide(origin, options);
+        }
     }
 
     /// <summary>Consent to be shown the full list.</summary>
