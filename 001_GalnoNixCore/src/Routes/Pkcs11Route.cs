@@ -271,7 +271,8 @@ public sealed class Pkcs11Route(string name,
                               ulong key, CertificateEntry entry,
                               byte[] data, HashAlgorithmName hash, Action relogin) {
         // Any certificate without an RSA public key is treated as ECDSA.
-        var bits = entry.Certificate.GetRSAPublicKey() is not null;
+        using var rsa = entry.Certificate.GetRSAPublicKey();
+        var bits = rsa is not null;
         // RSA: CKM_RSA_PKCS wants the DigestInfo block as its input;
         // ECDSA: CKM_ECDSA wants the bare hash.
         var input = bits ? SignatureFormat.DigestInfo(hash, data)

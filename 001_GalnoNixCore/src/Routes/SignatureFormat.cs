@@ -57,5 +57,8 @@ public static class SignatureFormat
     /// Any key that is not RSA gets the ECDSA label.
     /// </summary>
     public static string Name(X509Certificate2 c, HashAlgorithmName h)
-        => (c.GetRSAPublicKey() != null ? "RSA-PKCS1-" : "ECDSA-") + h.Name;
+    {
+        using var rsa = c.GetRSAPublicKey();
+        return (rsa != null ? "RSA-PKCS1-" : "ECDSA-") + h.Name;
+    }
 }
