@@ -73,8 +73,10 @@ public sealed class TintaUi : IWindowUi
         while (true)
         {
             // Revocation seen in earlier results is applied here; a reason the card already
-            // reports is kept as it is.
-            var all = list().Select(c => c with
+            // reports is kept as it is. The set is read under the lock that Follow adds under.
+            var offered = list();
+            List<CertOption> all;
+            lock (_revoked) all = offered.Select(c => c with
             {
                 Unsuitable = c.Unsuitable is null && _revoked.Contains(c.Id) ? "preklican" : c.Unsuitable,
             }).ToList();

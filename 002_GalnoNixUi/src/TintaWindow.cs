@@ -44,17 +44,20 @@ public sealed class TintaWindow : Window
         // Dismiss, so the model's own Close or Escape decides when the window actually goes.
         Closing += (_, e) => { if (_m.IsOpen) { e.Cancel = true; Dismiss(); } };
         ActualThemeVariantChanged += (_, _) => Render();
-        _m.Changed += () =>
+        Action changed = () =>
         {
             // The model may raise Changed off the UI thread; controls can only be rebuilt on it,
             // so other threads post the render.
             if (Avalonia.Threading.Dispatcher.UIThread.CheckAccess()) Render();
             else Avalonia.Threading.Dispatcher.UIThread.Post(Render);
         };
+        _m.Changed += changed;
         // Every 100 ms at background priority the model ticks and the confirm button is re-enabled
         // or disabled without a full rebuild, which would drop what is typed in the PIN box.
         _timer = new Avalonia.Threading.DispatcherTimer(TimeSpan.FromMilliseconds(100), Avalonia.Threading.DispatcherPriority.Background, (_, _) => Tick());
         _timer.Start();
+        // A closed window is never shown again: it stops ticking the model and lets go of it.
+        Closed += (_, _) => { _timer.Stop(); _m.Changed -= changed; };
         Render();
     }
 
