@@ -58,13 +58,12 @@ public static class SmallWindows
     /// closes the window and opens a fresh one, so the list shown is always current.</summary>
     public static Window Sites(TrayHost h) => Make("TintaSign – dovoljene strani", 460, (w, p) =>
     {
-        var body = new StackPanel { Spacing = 10, Children = { Ui.T("Te strani lahko zahtevajo podpis. Vsak podpis še vedno potrdite posebej.", p.Fg2,
-            13, wrap: true) } };
+        var body = new StackPanel { Spacing = 10, Children = { Ui.T(UiText.SitesLead, p.Fg2, 13, wrap: true) } };
         // The list is read once per build; a removal does not refresh it in place, so the window
         // is replaced instead.
         var sites = h.Sites();
         if (sites.Count == 0)
-            body.Children.Add(Ui.T("Ni dovoljenih strani.", p.Fg2, 13, wrap: true));
+            body.Children.Add(Ui.T(UiText.NoSites, p.Fg2, 13, wrap: true));
         foreach (var it in sites)
         {
             // Split gives the part shown plain and the registrable domain shown in bold, so the
@@ -128,15 +127,15 @@ public static class SmallWindows
         var recent = h.Recent();
         var body = new StackPanel { Spacing = 8, Children = {
             Ui.T("TintaSign", p.Fg, 18, FontWeight.SemiBold),
-            Ui.T("TintaSign deluje · različica " + h.Version, p.Ok, 13, wrap: true),
+            Ui.T(UiText.Running + " · različica " + h.Version, p.Ok, 13, wrap: true),
             Ui.T(UiText.StatusLead, p.Fg2, 12.5, wrap: true),
             Ui.T(recent.Count > 0
                 ? $"Zadnji podpis: {recent[0].DocumentLabel} · {recent[0].Time.ToLocalTime():d. M. HH:mm} · {UiText.Outcome(recent[0].Outcome)}"
                 : "Ni podpisov v tej seji.", p.Fg2, 12, wrap: true),
             new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right,
                 Margin = new Thickness(0, 6, 0, 0), Children = {
-                    Ui.Btn("Dovoljene strani…", p, primary: false, sites),
-                    Ui.Btn("Odpri dnevnik", p, primary: false, log),
+                    Ui.Btn(UiText.Sites, p, primary: false, sites),
+                    Ui.Btn(UiText.Log, p, primary: false, log),
                     Ui.Btn("Zapri", p, primary: true, w.Close),
                 } },
         } };
@@ -145,7 +144,7 @@ public static class SmallWindows
 
     // ----- O programu -----
 
-    public static Window About(TrayHost h) => Make("O programu TintaSign", 360, (w, p) =>
+    public static Window About(TrayHost h) => Make(UiText.About, 360, (w, p) =>
     {
         // macOS gets its own icon asset; both are loaded from the assembly's resources.
         var asset = OperatingSystem.IsMacOS() ? "avares://GalnoNix.Ui/Assets/app-icon-mac-256.png" : "avares://GalnoNix.Ui/Assets/app-icon-256.png";
@@ -155,7 +154,7 @@ public static class SmallWindows
         var body = new StackPanel { Spacing = 6 };
         body.Children.Add(img);
         body.Children.Add(Center(Ui.T("TintaSign", p.Fg, 18, FontWeight.SemiBold)));
-        body.Children.Add(Center(Ui.T("Elektronski podpis s kvalificiranim certifikatom", p.Fg2, 12.5, wrap: true)));
+        body.Children.Add(Center(Ui.T(UiText.Subtitle, p.Fg2, 12.5, wrap: true)));
         body.Children.Add(Center(Ui.T("Različica " + h.Version, p.Fg2, 12)));
         body.Children.Add(Center(Ui.T("© Priravio d.o.o. · Avalonia (MIT)", p.Fg2, 11.5, wrap: true)));
         body.Children.Add(Foot(w, p));

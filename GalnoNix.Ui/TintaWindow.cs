@@ -102,8 +102,8 @@ public sealed class TintaWindow : Window
             case ViewState.Signing: Signing(s, t); break;
             case ViewState.Done: Done(s, t); break;
             case ViewState.Cancelled:
-                Center(s, t, "M3,8.5 L6.5,12 L13,4.5", t.Primary, t.Sel,
-                    "Podpis poslan strani", "Stran še ni sporočila, ali je dokument shranjen. Preverite ga na strani.", Doc(t, true));
+                Center(s, t, Ui.Check, t.Primary, t.Sel,
+                    UiText.Sent, UiText.SentBody, Doc(t, true));
                 Foot(s, t, Ui.Btn("Zapri", t, true, Dismiss));
                 break;
             case ViewState.Error:
@@ -119,8 +119,8 @@ public sealed class TintaWindow : Window
         var dark = ActualThemeVariant == Avalonia.Styling.ThemeVariant.Dark;
         var flag = new Avalonia.Controls.Shapes.Path
         {
-            Data = Geometry.Parse("M32 3L48.45 31.5A19 19 0 0 1 33.6 59.93V41.31A4.6 4.6 0 1 0 30.4 41.31V59.93A19 19 0 0 1 15.55 31.5Z"),
-            Fill = Ui.B(Color.Parse(dark ? "#9DB0FF" : "#2E4BE0")),
+            Data = Geometry.Parse(TintaMark.MarkPath),
+            Fill = Ui.B(Color.Parse(dark ? TintaMark.MarkDark : TintaMark.MarkLight)),
             Width = 16, Height = 16, Stretch = Stretch.Uniform, VerticalAlignment = VerticalAlignment.Center
         };
         return new StackPanel
@@ -135,16 +135,16 @@ public sealed class TintaWindow : Window
     private void Pair(StackPanel s, Palette p)
     {
         s.Children.Add(OriginPlate(p, full: true));
-        s.Children.Add(Ui.T("Ta stran želi uporabljati TintaSign.", p.Fg, 15, FontWeight.SemiBold, wrap: true));
+        s.Children.Add(Ui.T(UiText.PairLead, p.Fg, 15, FontWeight.SemiBold, wrap: true));
         var bullets = new StackPanel { Spacing = 6 };
         foreach (var b in UiText.PairBullets)
             bullets.Children.Add(new StackPanel
             {
                 Orientation = Orientation.Horizontal, Spacing = 8,
-                Children = { Ui.Glyph("M3,8.5 L6.5,12 L13,4.5", p.Ok, 13, 2), Ui.T(b, p.Fg2, 12.5, wrap: true) }
+                Children = { Ui.Glyph(Ui.Check, p.Ok, 13, 2), Ui.T(b, p.Fg2, 12.5, wrap: true) }
             });
         s.Children.Add(bullets);
-        s.Children.Add(Ui.Card(Ui.T("Dovolite samo, če ste stran odprli sami in naslov zgoraj poznate.", p.Warn, 13, wrap: true), p.WarnBg, p.WarnBg, 1, 10));
+        s.Children.Add(Ui.Card(Ui.T(UiText.PairWarn, p.Warn, 13, wrap: true), p.WarnBg, p.WarnBg, 1, 10));
         Foot(s, p, Ui.Btn("Zavrni", p, false, _m.Reject), Confirm("Dovoli", p, false));
     }
 
@@ -154,7 +154,7 @@ public sealed class TintaWindow : Window
     {
         s.Children.Add(OriginPlate(p, false));
         s.Children.Add(Doc(p, false));
-        s.Children.Add(Ui.Label("PODPIŠEM S CERTIFIKATOM", p));
+        s.Children.Add(Ui.Label(UiText.SignWith, p));
         // When no usable certificate is listed, one row built from the page's signer and issuer is
         // shown in its place.
         var rows = Details.Usable.Count > 0 ? Details.Usable : Single();
@@ -207,7 +207,7 @@ public sealed class TintaWindow : Window
                 Orientation = Orientation.Horizontal, Spacing = 8,
                 Children =
                 {
-                    Ui.Glyph("M3,8.5 L6.5,12 L13,4.5", i == 0 ? p.Ok : i == 1 ? p.Primary : p.Line, 14, 2),
+                    Ui.Glyph(Ui.Check, i == 0 ? p.Ok : i == 1 ? p.Primary : p.Line, 14, 2),
                     Ui.T(UiText.SigningSteps[i], i == 2 ? p.Fg2 : p.Fg, 13, i == 1 ? FontWeight.SemiBold : FontWeight.Normal, wrap: true)
                 }
             });
@@ -215,21 +215,21 @@ public sealed class TintaWindow : Window
         {
             IsIndeterminate = true, Height = 3, Foreground = Ui.B(p.Primary), Background = Ui.B(p.Line)
         });
-        s.Children.Add(Ui.T("Podpisujem…", p.Fg, 18, FontWeight.SemiBold, wrap: true));
+        s.Children.Add(Ui.T(UiText.Signing, p.Fg, 18, FontWeight.SemiBold, wrap: true));
         // The fingerprint is added only when present; before a certificate is chosen it may still
         // be empty.
         s.Children.Add(Ui.T((_m.Sign?.Fingerprint is { Length: > 0 } fp
             ? _m.Sign!.DocumentLabel + " · " + fp
             : _m.Sign?.DocumentLabel ?? ""), p.Fg2, 13, wrap: true));
         s.Children.Add(steps);
-        s.Children.Add(Ui.T("Ne odstranjujte kartice.", p.Warn, 12, wrap: true));
+        s.Children.Add(Ui.T(UiText.KeepCard, p.Warn, 12, wrap: true));
     }
 
     private void Done(StackPanel s, Palette p)
     {
-        Center(s, p, "M3,8.5 L6.5,12 L13,4.5", p.Ok, p.OkBg, "Dokument je podpisan", _m.Sign?.DocumentLabel ?? "",
+        Center(s, p, Ui.Check, p.Ok, p.OkBg, UiText.Done, _m.Sign?.DocumentLabel ?? "",
             Ui.T("Podpisal " + SignerLine(), p.Fg2, 12, wrap: true));
-        s.Children.Add(Ui.T("Okno se zapre samo.", p.Fg2, 11.5, wrap: true));
+        s.Children.Add(Ui.T(UiText.DoneClose, p.Fg2, 11.5, wrap: true));
         Foot(s, p, Ui.Btn("Zapri", p, true, Dismiss));
     }
 
@@ -245,17 +245,17 @@ public sealed class TintaWindow : Window
                 Pin(s, p, true);
                 break;
             case ErrorKind.Unplugged:
-                Center(s, p, "M8,3 V9.5 M8,12.5 V12.6", p.Warn, p.WarnBg,
-                    "Kartica je bila odstranjena", "Dokument ni podpisan. Vstavite kartico in poskusite znova na strani.",
+                Center(s, p, Ui.Bang, p.Warn, p.WarnBg,
+                    UiText.CardTitle, UiText.CardBody,
                     Ui.T($"{_m.Sign?.DocumentLabel} {_m.Sign?.Fingerprint} · {plate}", p.Fg2, 12, wrap: true));
                 ErrorFoot(s, p);
                 break;
             case ErrorKind.Revoked:
-                Center(s, p, "M4,4 L12,12 M12,4 L4,12", p.Err, p.ErrBg,
-                    "Certifikat je preklican. Podpis ni mogoč.",
-                    _m.Message is { Length: > 0 } msg && msg != "Certifikat je preklican. Podpis ni mogoč."
+                Center(s, p, Ui.Cross, p.Err, p.ErrBg,
+                    UiText.RevokedTitle,
+                    _m.Message is { Length: > 0 } msg && msg != UiText.RevokedTitle
                         ? msg
-                        : "Izdajatelj je certifikat preklical. Izberite drug certifikat ali se obrnite na izdajatelja.",
+                        : UiText.RevokedBody,
                     Ui.Card(new StackPanel
                     {
                         Children =
@@ -272,8 +272,8 @@ public sealed class TintaWindow : Window
                 // For a missing token the requesting site stays visible, so the user knows which
                 // page is waiting.
                 s.Children.Add(OriginPlate(p, false));
-                Center(s, p, "M1,3 H15 V13 H1 Z M3,6 H7 V10 H3 Z M9,7 H13 M9,9 H12", p.Warn, p.WarnBg,
-                    "Ni ustreznega certifikata", "Vstavite pametno kartico ali namestite kvalificirani certifikat, nato izberite Poskusi znova.", null);
+                Center(s, p, Ui.CardIcon, p.Warn, p.WarnBg,
+                    UiText.NoCertTitle, UiText.NoCertBody, null);
                 if (Details.Unsuitable.Count > 0)
                 {
                     s.Children.Add(Ui.Label($"NAJDENI, A NEUSTREZNI ({Details.Unsuitable.Count})", p));
@@ -282,11 +282,11 @@ public sealed class TintaWindow : Window
                 Foot(s, p, Ui.Btn("Zapri", p, false, Dismiss), Ui.Btn("Poskusi znova", p, true, () => RetryClicked?.Invoke()));
                 break;
             case ErrorKind.Refused:
-                Center(s, p, "M4,4 L12,12 M12,4 L4,12", p.Err, p.ErrBg, "Stran je zavrnjena", UiText.RefusedBody(plate), null);
+                Center(s, p, Ui.Cross, p.Err, p.ErrBg, UiText.RefusedTitle, UiText.RefusedBody(plate), null);
                 Foot(s, p, Ui.Btn("V redu", p, true, Dismiss));
                 break;
             default:
-                Center(s, p, "M4,4 L12,12 M12,4 L4,12", p.Err, p.ErrBg, "Podpis ni uspel", _m.Message ?? "Dokument ni podpisan.", null);
+                Center(s, p, Ui.Cross, p.Err, p.ErrBg, UiText.FailedTitle, _m.Message ?? "Dokument ni podpisan.", null);
                 ErrorFoot(s, p);
                 break;
         }
@@ -323,7 +323,7 @@ public sealed class TintaWindow : Window
         return Ui.Card(new StackPanel
         {
             Orientation = Orientation.Horizontal, Spacing = 12,
-            Children = { Ui.Glyph("M4,7 V5 A4,4 0 0 1 12,5 V7 M2.5,7 H13.5 V15 H2.5 Z", p.Primary, 16, 1.5), text }
+            Children = { Ui.Glyph(Ui.LockIcon, p.Primary, 16, 1.5), text }
         }, p.Origin, p.OriginBorder);
     }
 
@@ -332,12 +332,12 @@ public sealed class TintaWindow : Window
         var fp = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         fp.Children.Add(Ui.T("Prstni odtis", p.Fg2, 12));
         fp.Children.Add(Ui.Chip(_m.Sign?.Fingerprint ?? "", p.Primary, p.Origin, mono: true));
-        fp.Children.Add(Ui.T("· enak kot na strani", p.Fg2, 12));
+        fp.Children.Add(Ui.T(UiText.SameAsPage, p.Fg2, 12));
         // Without a fingerprint a note says it will appear after a certificate is picked, instead
         // of an empty chip.
         Control fpRow = string.IsNullOrEmpty(_m.Sign?.Fingerprint)
             ? new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children =
-              { Ui.T("Prstni odtis", p.Fg2, 12), Ui.T("pokaže se po izbiri certifikata, enak kot na strani", p.Fg2, 12, wrap: true) } }
+              { Ui.T("Prstni odtis", p.Fg2, 12), Ui.T(UiText.MarkAfterChoice, p.Fg2, 12, wrap: true) } }
             : fp;
         // Several documents under one PIN name every file; for one document its name is enough.
         object label;
@@ -391,7 +391,7 @@ public sealed class TintaWindow : Window
             body.Children.Add(new Border
             {
                 Margin = new Thickness(0, 4, 0, 0), HorizontalAlignment = HorizontalAlignment.Left,
-                Child = Ui.Chip("Zadnjič uporabljen na tej strani", p.Ok, p.OkBg)
+                Child = Ui.Chip(UiText.LastUsed, p.Ok, p.OkBg)
             });
 
         var grid = new Grid
@@ -404,8 +404,8 @@ public sealed class TintaWindow : Window
 
         // The icon shows where the certificate is kept; the tooltip names it.
         var path = r.Kind == CertKind.Hardware
-            ? "M1,3 H15 V13 H1 Z M3,6 H7 V10 H3 Z M9,7 H13 M9,9 H12"
-            : "M8,1 L14,3.5 V8 C14,11.5 11.5,14 8,15 C4.5,14 2,11.5 2,8 V3.5 Z M5.5,8 L7.3,9.8 L10.8,6.3";
+            ? Ui.CardIcon
+            : Ui.Shield;
         var card = new Border
         {
             Width = 26, Height = 26, CornerRadius = new CornerRadius(6),
@@ -449,7 +449,7 @@ public sealed class TintaWindow : Window
             Background = Brushes.Transparent, Cursor = new Cursor(StandardCursorType.Hand),
             Children =
             {
-                Ui.Glyph(_offOpen ? "M3.5,6 L8,10.5 L12.5,6" : "M6,3.5 L10.5,8 L6,12.5", p.Fg2, 12, 1.5),
+                Ui.Glyph(_offOpen ? Ui.ChevronDown : Ui.Chevron, p.Fg2, 12, 1.5),
                 Ui.T(UiText.Unsuitable(Details.Unsuitable.Count), p.Fg2, 12.5, wrap: true)
             }
         };

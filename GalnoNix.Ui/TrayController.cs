@@ -21,7 +21,7 @@ public sealed class TrayController
         _host = host;
         _icon = new TrayIcon
         {
-            ToolTipText = "TintaSign deluje",
+            ToolTipText = UiText.Running,
             IsVisible = true
         };
         // The system recolours a template icon for light or dark menu bars, so macOS needs no
@@ -66,7 +66,7 @@ public sealed class TrayController
         if (busy && !OperatingSystem.IsMacOS()) name += "-busy";
         using var s = AssetLoader.Open(new Uri($"avares://GalnoNix.Ui/Assets/{name}.png"));
         _icon.Icon = new WindowIcon(new Bitmap(s));
-        _icon.ToolTipText = busy ? "TintaSign – čaka na vašo potrditev" : "TintaSign deluje";
+        _icon.ToolTipText = busy ? "TintaSign – čaka na vašo potrditev" : UiText.Running;
     }
 
     private void Open(Window w) => _small.Open(w);

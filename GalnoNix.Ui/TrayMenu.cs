@@ -40,14 +40,14 @@ public static class TrayMenu
 
         return
         [
-            new("TintaSign deluje  " + h.Version, null),
+            new(UiText.Running + "  " + h.Version, null),
             new("", null, Separator: true),
-            new("Zadnji podpisi", null, Children: recentItems),
-            new("Dovoljene strani…", sites),
-            new("Odpri dnevnik", log),
-            new("O programu TintaSign", about),
+            new(UiText.Recent, null, Children: recentItems),
+            new(UiText.Sites, sites),
+            new(UiText.Log, log),
+            new(UiText.About, about),
             new("", null, Separator: true),
-            new("Zapri", h.Quit)
+            new(UiText.Quit, h.Quit)
         ];
     }
 
