@@ -121,7 +121,7 @@ public sealed class HelperHost
         app.MapGet("/v1/hello", (HttpContext ctx) => Results.Json(new
         {
             protocol = new[] { 1, 1 },
-            client = "TintaSign",
+            client = Name,
             version = Version,
             os = OperatingSystem.IsWindows() ? "windows" : OperatingSystem.IsMacOS() ? "macos" : "linux",
             arch = System.Runtime.InteropServices.RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant(),

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using GalnoNix.Core;
 
 namespace GalnoNix.Helper;
 
@@ -14,7 +15,7 @@ public static class LegacyProcess
     /// </summary>
     public static void Stop(Action<string> log)
     {
-        foreach (var p in Process.GetProcessesByName("galnonix-helper"))
+        foreach (var p in Process.GetProcessesByName(Brand.LegacyProcessName))
         {
             try
             {

@@ -159,7 +159,7 @@ int Run(string[] args)
     builder.Logging.ClearProviders();                             //no log noise; the log writes to the file itself
     builder.WebHost.ConfigureKestrel(k =>
     {
-        k.Limits.MaxRequestBodySize = 65536;                      //64 KB limit even on 127.0.0.1
+        k.Limits.MaxRequestBodySize = HelperHost.MaxBody;                      //64 KB limit even on 127.0.0.1
         // The loopback address alone restricts the listener to this machine; the server
         // certificate comes from the helper's own root.
         k.Listen(System.Net.IPAddress.Loopback, port, l => l.UseHttps(server));
@@ -172,7 +172,7 @@ int Run(string[] args)
     File.WriteAllText(Path.Combine(dataDir, "port"), port.ToString());    //window, uninstall
     // pid:port:version, one line. The next copy reads it to decide whether this one must go
     // (helper.md).
-    File.WriteAllText(Path.Combine(dataDir, "instance"),
+    File.WriteAllText(Path.Combine(dataDir, SingleInstance.InstanceFile),
                       SingleInstance.InstanceLine(Environment.ProcessId, port,
                                                   Version.Parse(HelperHost.Version)));
     Log($"{HelperHost.Name} {HelperHost.DisplayVersion} on https://127.0.0.1:{port} routes={string.Join(",", routes.Select(r => r.Name))} allowList={options.AllowListEnabled} dev={dev}");

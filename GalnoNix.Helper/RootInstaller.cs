@@ -14,7 +14,7 @@ namespace GalnoNix.Helper;
 public static class RootInstaller
 {
     /// <summary>Nickname of the root in the NSS databases.</summary>
-    public const string Nickname = "TintaSign local";
+    public const string Nickname = Brand.NssNickname;
 
     /// <summary>True only when the system root store took the root. NSS profiles are best effort.</summary>
     public static bool Install(X509Certificate2 root, string dataDir, HelperOptions o, Action<string> log,
@@ -22,7 +22,7 @@ public static class RootInstaller
     {
         // The root must already be written to this file: the keychain and certutil steps read it
         // from here, while Windows uses root.RawData.
-        var file = Path.Combine(dataDir, "local-root.crt");
+        var file = Path.Combine(dataDir, LocalTls.RootCertFile);
         var systemStore = true;
 
         if (OperatingSystem.IsWindows())
@@ -78,7 +78,7 @@ public static class RootInstaller
         {
             // Both the pre-rename nickname and the current one are deleted first, so a reinstall
             // leaves a single entry; a delete of an absent nickname fails and is ignored.
-            Run(certutil, ["-D", "-n", "GalnoNix Helper Local Root", "-d", "sql:" + db]);
+            Run(certutil, ["-D", "-n", Brand.LegacyNssNickname, "-d", "sql:" + db]);
             Run(certutil, ["-D", "-n", Nickname, "-d", "sql:" + db]);
             // The trust flags "C,," trust the root to issue server certificates only, not for mail
             // or object signing.

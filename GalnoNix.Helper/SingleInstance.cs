@@ -114,7 +114,7 @@ public static class SingleInstance
                 var hello = r.Content.ReadFromJsonAsync<Hello>().GetAwaiter().GetResult();
                 // A success answer from another product, or one with an unparsable version, is
                 // skipped.
-                if (hello?.client == "TintaSign" && Version.TryParse(hello.version, out var v))
+                if (hello?.client == HelperHost.Name && Version.TryParse(hello.version, out var v))
                     found.Add(v);
             }
             catch (Exception) { }

@@ -26,8 +26,8 @@ public sealed class MacSecurityNative : IMacIdentitySource
     /// constant symbols that DllImport cannot.
     /// </summary>
     private static readonly Lazy<(nint cf, nint sec)> Libs = new(() => (
-        NativeLibrary.Load("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation"),
-        NativeLibrary.Load("/System/Library/Frameworks/Security.framework/Security")));
+        NativeLibrary.Load(CFLib),
+        NativeLibrary.Load(SecLib)));
 
     /// <summary>System keychains searched for chain certificates.</summary>
     public static readonly string[] SystemKeychains = {
@@ -78,43 +78,43 @@ public sealed class MacSecurityNative : IMacIdentitySource
     static nint Const(nint lib, string name) => Marshal.ReadIntPtr(NativeLibrary.GetExport(lib, name));
     static nint Addr(nint lib, string name) => NativeLibrary.GetExport(lib, name);
 
-    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFRelease")]
+    [DllImport(CFLib, EntryPoint = "CFRelease")]
     static extern void CFRelease(nint p);
-    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFDictionaryCreate")]
+    [DllImport(CFLib, EntryPoint = "CFDictionaryCreate")]
     static extern nint CFDictionaryCreate(nint alloc, nint[] keys, nint[] values, nint count, nint keyCb, nint valueCb);
-    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFArrayGetCount")]
+    [DllImport(CFLib, EntryPoint = "CFArrayGetCount")]
     static extern nint CFArrayGetCount(nint a);
-    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFArrayGetValueAtIndex")]
+    [DllImport(CFLib, EntryPoint = "CFArrayGetValueAtIndex")]
     static extern nint CFArrayGetValueAtIndex(nint a, nint i);
-    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFGetTypeID")]
+    [DllImport(CFLib, EntryPoint = "CFGetTypeID")]
     static extern nuint CFGetTypeID(nint p);
-    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFArrayGetTypeID")]
+    [DllImport(CFLib, EntryPoint = "CFArrayGetTypeID")]
     static extern nuint CFArrayGetTypeID();
-    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFDataGetLength")]
+    [DllImport(CFLib, EntryPoint = "CFDataGetLength")]
     static extern nint CFDataGetLength(nint d);
-    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFDataGetBytePtr")]
+    [DllImport(CFLib, EntryPoint = "CFDataGetBytePtr")]
     static extern nint CFDataGetBytePtr(nint d);
-    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFDataCreate")]
+    [DllImport(CFLib, EntryPoint = "CFDataCreate")]
     static extern nint CFDataCreate(nint alloc, byte[] bytes, nint len);
-    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFStringCreateWithCString")]
+    [DllImport(CFLib, EntryPoint = "CFStringCreateWithCString")]
     static extern nint CFStringCreateWithCString(nint alloc, string s, uint enc);
-    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFErrorGetCode")]
+    [DllImport(CFLib, EntryPoint = "CFErrorGetCode")]
     static extern nint CFErrorGetCode(nint e);
     const uint Utf8 = 0x08000100;
 
-    [DllImport("/System/Library/Frameworks/Security.framework/Security", EntryPoint = "SecItemCopyMatching")]
+    [DllImport(SecLib, EntryPoint = "SecItemCopyMatching")]
     static extern int SecItemCopyMatching(nint query, out nint result);
-    [DllImport("/System/Library/Frameworks/Security.framework/Security", EntryPoint = "SecIdentityCopyCertificate")]
+    [DllImport(SecLib, EntryPoint = "SecIdentityCopyCertificate")]
     static extern int SecIdentityCopyCertificate(nint identity, out nint cert);
-    [DllImport("/System/Library/Frameworks/Security.framework/Security", EntryPoint = "SecCertificateCopyData")]
+    [DllImport(SecLib, EntryPoint = "SecCertificateCopyData")]
     static extern nint SecCertificateCopyData(nint cert);
-    [DllImport("/System/Library/Frameworks/Security.framework/Security", EntryPoint = "SecIdentityCopyPrivateKey")]
+    [DllImport(SecLib, EntryPoint = "SecIdentityCopyPrivateKey")]
     static extern int SecIdentityCopyPrivateKey(nint identity, out nint key);
-    [DllImport("/System/Library/Frameworks/Security.framework/Security", EntryPoint = "SecKeyCreateSignature")]
+    [DllImport(SecLib, EntryPoint = "SecKeyCreateSignature")]
     static extern nint SecKeyCreateSignature(nint key, nint algorithm, nint data, out nint error);
-    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFArrayCreate")]
+    [DllImport(CFLib, EntryPoint = "CFArrayCreate")]
     static extern nint CFArrayCreate(nint alloc, nint[] values, nint count, nint callbacks);
-    [DllImport("/System/Library/Frameworks/Security.framework/Security", EntryPoint = "SecKeychainOpen", CharSet = CharSet.Ansi)]
+    [DllImport(SecLib, EntryPoint = "SecKeychainOpen", CharSet = CharSet.Ansi)]
     static extern int SecKeychainOpen(string path, out nint keychain);
 
     /// <summary>Visits every matching identity; stops early if visit returns true.</summary>
