@@ -5,7 +5,7 @@ using GalnoNix.Ui;
 
 namespace GalnoNix.Helper;
 
-/// <summary>Confirmation, pairing, choice and PIN through the window (model.md, port.md).</summary>
+/// <summary>Confirmation, pairing, choice and PIN through the window.</summary>
 public sealed class AvaloniaConfirmer(IWindowUi ui, LastUsedCertificates lastUsed) : IConfirmer, IPinPrompt, ISignObserver, IChooser
 {
     /// <summary>

@@ -3,8 +3,8 @@ using GalnoNix.Core.Ui;
 
 namespace GalnoNix.Helper;
 
-/// <summary>Decides whether a certificate may sign and whether a page may pair or be listed
-/// (security.md). Default with a desktop: the window (AvaloniaConfirmer).</summary>
+/// <summary>Decides whether a certificate may sign and whether a page may pair or be listed.
+/// Default with a desktop: the window (AvaloniaConfirmer).</summary>
 public interface IConfirmer
 {
     /// <summary>True if the user lets the certificate sign the document.</summary>
@@ -15,12 +15,12 @@ public interface IConfirmer
     /// </summary>
     bool ConfirmPairing(string origin);
     bool ConfirmListing(string origin);
-    /// <summary>The pairing choice (authorization.md PAIR-1). A confirmer that only knows yes/no
+    /// <summary>The pairing choice. A confirmer that only knows yes/no
     /// answers through ConfirmPairing.</summary>
     PairAnswer AskPairing(string origin) => ConfirmPairing(origin) ? PairAnswer.Allow : PairAnswer.Deny;
 }
 
-/// <summary>Told how a signature ended (port.md).</summary>
+/// <summary>Told how a signature ended.</summary>
 public interface ISignObserver
 {
     void Signed(string sessionId, string origin, string certificateId);

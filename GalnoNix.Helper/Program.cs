@@ -48,7 +48,7 @@ int Run(string[] args)
     var options   = HelperOptions.Load(dataDir);
     options.Dev = dev;
 
-    //Own TLS root + server certificate for loopback (cert.md, port.md)
+    //Own TLS root + server certificate for loopback
     var server = LocalTls.EnsureServerCertificate(dataDir, DateTimeOffset.UtcNow, out var root,
                                                   out var rootIsNew, out var legacyRoot);
     if (legacyRoot is not null)
@@ -74,7 +74,7 @@ int Run(string[] args)
         var decide    = SingleInstance.Decide(running, others.Count, answering);
         if (decide.Exit)
         {
-            //A second start means: show the status window of the running copy (helper.md).
+            //A second start means: show the status window of the running copy.
             var shown = ShowSignal.Send(ShowSignal.PipeName(dataDir), TimeSpan.FromSeconds(3));
             Log(SingleInstance.ExitLine(AppArgs.FromScheme(args), shown));
             return 0;
@@ -86,7 +86,7 @@ int Run(string[] args)
     }
 
     //Root into the user's OS trust store - the browser won't open https://localhost
-    //without it (trust.md)
+    //without it
     if (rootIsNew)
         _ = Task.Run(() => RootInstaller.Install(root, dataDir, options, Log, legacyRoot));
 
@@ -106,7 +106,7 @@ int Run(string[] args)
                                   System.Security.Cryptography.X509Certificates.StoreName.My,
                                   System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser));
 
-    //macOS: native Keychain and CryptoTokenKit routes (mac.md)
+    //macOS: native Keychain and CryptoTokenKit routes
     if (options.KeychainEnabled && OperatingSystem.IsMacOS())
         routes.AddRange(MacRoutes.CreateNative());
 
@@ -120,7 +120,7 @@ int Run(string[] args)
         routes.Add(new Pkcs11Route("nss", () => ModuleDiscovery.NssSources(options), Log));
 
     //Confirmation + PIN are native until an Avalonia window exists - it replaces the native
-    //one (port.md)
+    //one
     var nativeConf         = new NativeConfirmer();
     // Both interfaces start as the same native object, so confirm and PIN can only diverge through
     // the window branch below.
@@ -147,7 +147,7 @@ int Run(string[] args)
         confirm = aconf; pinPrompt = aconf;
     }
 
-    //Windows: a legacy process still running is stopped first (helper.md)
+    //Windows: a legacy process still running is stopped first
     if (OperatingSystem.IsWindows()) LegacyProcess.Stop(Log);
 
     //Port and listener
@@ -170,25 +170,24 @@ int Run(string[] args)
     // The port file is written only after the port is bound in Kestrel's configuration but before
     // the listener starts, so readers may briefly see a port that is not yet answering.
     File.WriteAllText(Path.Combine(dataDir, "port"), port.ToString());    //window, uninstall
-    // pid:port:version, one line. The next copy reads it to decide whether this one must go
-    // (helper.md).
+    // pid:port:version, one line. The next copy reads it to decide whether this one must go.
     File.WriteAllText(Path.Combine(dataDir, SingleInstance.InstanceFile),
                       SingleInstance.InstanceLine(Environment.ProcessId, port,
                                                   Version.Parse(HelperHost.Version)));
     Log($"{HelperHost.Name} {HelperHost.DisplayVersion} on https://127.0.0.1:{port} routes={string.Join(",", routes.Select(r => r.Name))} allowList={options.AllowListEnabled} dev={dev}");
     if (ui is null)
-    {   //no window: only the listener runs. headless hosts know SIGTERM (port.md "Shutdown")
+    {   //no window: only the listener runs. headless hosts know SIGTERM
         // Without a window, Run blocks until the host stops, so nothing after it runs in headless
         // mode.
         app.Run();
         return 0;
     }
 
-    //Avalonia owns the UI thread; the listener runs in background (port.md).
+    //Avalonia owns the UI thread; the listener runs in background.
     app.Lifetime.ApplicationStopping.Register(() =>
     {
         //SIGTERM or the tray closes the window; should Avalonia not finish, the process ends
-        //after 3 s (port.md "Shutdown")
+        //after 3 s
         Log("stopping (signal or tray): closing the window");
         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.Shutdown());
