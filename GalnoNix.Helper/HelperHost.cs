@@ -387,7 +387,7 @@ public sealed class HelperHost
         {
             chosen = chooser.Choose(new ChooseRequest(
                 origin, label, Fingerprint.Format(hash), sessionId, r.After),
-                () => { (var options, offered) = CertificateOptions(r.Issuers, r.KeyUsage); return options; });
+                () => { (var certOptions, offered) = CertificateOptions(r.Issuers, r.KeyUsage); return certOptions; });
         }
         finally
         {

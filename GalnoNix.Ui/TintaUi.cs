@@ -11,14 +11,14 @@ public sealed class TintaUi : IWindowUi
     public static readonly TimeSpan ResultTimeout = TimeSpan.FromSeconds(60);
 
     private readonly Func<string, TimeSpan, Task<GalnoNix.Core.Ui.SignResult?>> _waitResult;
-    private TintaWindow? _w;
+    private TintaWindow? _window;
     private byte[]? _pin;
     private readonly Action<string> _log;
     private readonly HashSet<string> _revoked = new();
 
     public WindowModel Model { get; }
     public SignDetails Details { get; private set; } = new();
-    public TintaWindow? Window => _w;
+    public TintaWindow? Window => _window;
     public event Action<bool>? BusyChanged;
 
     public TintaUi(TimeProvider time,
@@ -32,7 +32,7 @@ public sealed class TintaUi : IWindowUi
         {
             // Not only on open/close: "needs PIN" is a transition WITHIN the open window.
             BusyChanged?.Invoke(Model.IsOpen);
-            OnUi(() => { if (Model.IsOpen) Show(); else _w?.Hide(); });
+            OnUi(() => { if (Model.IsOpen) Show(); else _window?.Hide(); });
         };
     }
 
@@ -177,16 +177,16 @@ public sealed class TintaUi : IWindowUi
 
     private void Show()
     {
-        if (_w is null)
+        if (_window is null)
         {
-            _w = new TintaWindow(Model);
-            _w.ConfirmClicked += OnConfirm;
-            _w.RetryClicked += () => Model.Again();
+            _window = new TintaWindow(Model);
+            _window.ConfirmClicked += OnConfirm;
+            _window.RetryClicked += () => Model.Again();
         }
-        _w.Details = Details;
-        _w.Render();
-        if (!_w.IsVisible) _w.Show();
-        _w.Activate();
+        _window.Details = Details;
+        _window.Render();
+        if (!_window.IsVisible) _window.Show();
+        _window.Activate();
     }
 
     private void OnConfirm()
@@ -194,7 +194,7 @@ public sealed class TintaUi : IWindowUi
         if (Model.State == WindowState.EnterPin)
         {
             // The PIN is kept as UTF-8 bytes for the card call.
-            _pin = Encoding.UTF8.GetBytes(_w!.PinText);
+            _pin = Encoding.UTF8.GetBytes(_window!.PinText);
             Model.PinEntered();
             return;
         }

@@ -26,7 +26,7 @@ public sealed class TintaWindow : Window
     public event Action? ConfirmClicked;
     public event Action? RetryClicked;
 
-    private readonly WindowModel _m;
+    private readonly WindowModel _model;
     private Button? _confirm;
     private TextBox? _pin;
     private bool _offOpen;
@@ -34,7 +34,7 @@ public sealed class TintaWindow : Window
 
     public TintaWindow(WindowModel model)
     {
-        _m = model;
+        _model = model;
         Title = "TintaSign";
         using (var s = Avalonia.Platform.AssetLoader.Open(new Uri("avares://GalnoNix.Ui/Assets/app-icon-64.png"))) Icon = new WindowIcon(s);
         Width = 460; SizeToContent = SizeToContent.Height; CanResize = false; Topmost = true; ShowInTaskbar = true;
@@ -42,7 +42,7 @@ public sealed class TintaWindow : Window
         KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Escape) { e.Handled = true; Dismiss(); } };
         // While the model still counts the window as open, closing is cancelled and routed through
         // Dismiss, so the model's own Close or Escape decides when the window actually goes.
-        Closing += (_, e) => { if (_m.IsOpen) { e.Cancel = true; Dismiss(); } };
+        Closing += (_, e) => { if (_model.IsOpen) { e.Cancel = true; Dismiss(); } };
         ActualThemeVariantChanged += (_, _) => Render();
         Action changed = () =>
         {
@@ -51,24 +51,24 @@ public sealed class TintaWindow : Window
             if (Avalonia.Threading.Dispatcher.UIThread.CheckAccess()) Render();
             else Avalonia.Threading.Dispatcher.UIThread.Post(Render);
         };
-        _m.Changed += changed;
+        _model.Changed += changed;
         // Every 100 ms at background priority the model ticks and the confirm button is re-enabled
         // or disabled without a full rebuild, which would drop what is typed in the PIN box.
         _timer = new Avalonia.Threading.DispatcherTimer(TimeSpan.FromMilliseconds(100), Avalonia.Threading.DispatcherPriority.Background, (_, _) => Tick());
         _timer.Start();
         // A closed window is never shown again: it stops ticking the model and lets go of it.
-        Closed += (_, _) => { _timer.Stop(); _m.Changed -= changed; };
+        Closed += (_, _) => { _timer.Stop(); _model.Changed -= changed; };
         Render();
     }
 
     public void Tick()
     {
-        _m.Tick();
+        _model.Tick();
         // Only the pair and sign screens tie the confirm button to CanConfirm, which the model can
         // change on its own timer; the PIN screen's button stays enabled so a typed PIN can always
         // be sent.
-        if (_confirm != null && _m.State is ViewState.Pair or ViewState.Sign)
-            _confirm.IsEnabled = _m.CanConfirm;
+        if (_confirm != null && _model.State is ViewState.Pair or ViewState.Sign)
+            _confirm.IsEnabled = _model.CanConfirm;
     }
 
     /// <summary>Escape/close. A finished, cancelled or failed window closes; any other screen is escaped.</summary>
@@ -76,10 +76,10 @@ public sealed class TintaWindow : Window
     {
         // On these three screens nothing is pending, so the window closes; on any other screen
         // Escape lets the model back out of the pending request.
-        if (_m.State is ViewState.Done or ViewState.Cancelled or ViewState.Error)
-            _m.Close();
+        if (_model.State is ViewState.Done or ViewState.Cancelled or ViewState.Error)
+            _model.Close();
         else
-            _m.Escape();
+            _model.Escape();
     }
 
     private Palette P => ActualThemeVariant == Avalonia.Styling.ThemeVariant.Dark ? Palette.Dark : Palette.Light;
@@ -94,7 +94,7 @@ public sealed class TintaWindow : Window
         _confirm = null; _pin = null;
         var s = new StackPanel { Spacing = 12, Margin = new Thickness(20, 14, 20, 16) };
         s.Children.Add(Header());
-        switch (_m.State)
+        switch (_model.State)
         {
             case ViewState.Pair: Pair(s, t); break;
             case ViewState.Sign: Sign(s, t); break;
@@ -145,7 +145,7 @@ public sealed class TintaWindow : Window
             });
         s.Children.Add(bullets);
         s.Children.Add(Ui.Card(Ui.T(UiText.PairWarn, p.Warn, 13, wrap: true), p.WarnBg, p.WarnBg, 1, 10));
-        Foot(s, p, Ui.Btn("Zavrni", p, false, _m.Reject), Confirm("Dovoli", p, false));
+        Foot(s, p, Ui.Btn("Zavrni", p, false, _model.Reject), Confirm("Dovoli", p, false));
     }
 
     // MARK: Sign
@@ -185,10 +185,10 @@ public sealed class TintaWindow : Window
         s.Children.Add(_pin);
         // The bad-PIN screen shows the remaining tries as a warning and offers a retry in place of
         // the sign button.
-        s.Children.Add(Ui.T(bad ? UiText.PinWrong(_m.PinTriesLeft) : UiText.PinTries(_m.PinTriesLeft),
+        s.Children.Add(Ui.T(bad ? UiText.PinWrong(_model.PinTriesLeft) : UiText.PinTries(_model.PinTriesLeft),
             bad ? p.Err : p.Fg2, 12, wrap: true));
         if (bad)
-            Foot(s, p, Ui.Btn("Prekliči", p, false, Dismiss, "Esc"), Ui.Btn("Poskusi znova", p, true, _m.Again));
+            Foot(s, p, Ui.Btn("Prekliči", p, false, Dismiss, "Esc"), Ui.Btn("Poskusi znova", p, true, _model.Again));
         else
             Foot(s, p, Ui.Btn("Prekliči", p, false, Dismiss, "Esc"), Confirm("Podpiši", p, true));
         // Focus is posted so it runs after the new content is attached to the window; focusing a
@@ -218,16 +218,16 @@ public sealed class TintaWindow : Window
         s.Children.Add(Ui.T(UiText.Signing, p.Fg, 18, FontWeight.SemiBold, wrap: true));
         // The fingerprint is added only when present; before a certificate is chosen it may still
         // be empty.
-        s.Children.Add(Ui.T((_m.Sign?.Fingerprint is { Length: > 0 } fp
-            ? _m.Sign!.DocumentLabel + " · " + fp
-            : _m.Sign?.DocumentLabel ?? ""), p.Fg2, 13, wrap: true));
+        s.Children.Add(Ui.T((_model.Sign?.Fingerprint is { Length: > 0 } fp
+            ? _model.Sign!.DocumentLabel + " · " + fp
+            : _model.Sign?.DocumentLabel ?? ""), p.Fg2, 13, wrap: true));
         s.Children.Add(steps);
         s.Children.Add(Ui.T(UiText.KeepCard, p.Warn, 12, wrap: true));
     }
 
     private void Done(StackPanel s, Palette p)
     {
-        Center(s, p, Ui.Check, p.Ok, p.OkBg, UiText.Done, _m.Sign?.DocumentLabel ?? "",
+        Center(s, p, Ui.Check, p.Ok, p.OkBg, UiText.Done, _model.Sign?.DocumentLabel ?? "",
             Ui.T("Podpisal " + SignerLine(), p.Fg2, 12, wrap: true));
         s.Children.Add(Ui.T(UiText.DoneClose, p.Fg2, 11.5, wrap: true));
         Foot(s, p, Ui.Btn("Zapri", p, true, Dismiss));
@@ -235,9 +235,9 @@ public sealed class TintaWindow : Window
 
     private void Error(StackPanel s, Palette p)
     {
-        var (scheme, host) = OriginText.Split(_m.Origin ?? "");
+        var (scheme, host) = OriginText.Split(_model.Origin ?? "");
         var plate = scheme + host;
-        switch (_m.Error)
+        switch (_model.Error)
         {
             case ErrorKind.Pin:
                 // A wrong PIN redraws the PIN screen in its error state instead of a centred
@@ -247,21 +247,21 @@ public sealed class TintaWindow : Window
             case ErrorKind.Unplugged:
                 Center(s, p, Ui.Bang, p.Warn, p.WarnBg,
                     UiText.CardTitle, UiText.CardBody,
-                    Ui.T($"{_m.Sign?.DocumentLabel} {_m.Sign?.Fingerprint} · {plate}", p.Fg2, 12, wrap: true));
+                    Ui.T($"{_model.Sign?.DocumentLabel} {_model.Sign?.Fingerprint} · {plate}", p.Fg2, 12, wrap: true));
                 ErrorFoot(s, p);
                 break;
             case ErrorKind.Revoked:
                 Center(s, p, Ui.Cross, p.Err, p.ErrBg,
                     UiText.RevokedTitle,
-                    _m.Message is { Length: > 0 } msg && msg != UiText.RevokedTitle
+                    _model.Message is { Length: > 0 } msg && msg != UiText.RevokedTitle
                         ? msg
                         : UiText.RevokedBody,
                     Ui.Card(new StackPanel
                     {
                         Children =
                         {
-                            Ui.T(Details.Usable.FirstOrDefault(r => r.Id == Details.Selected)?.Title ?? _m.Sign?.Signer ?? "", p.Fg, 13, FontWeight.SemiBold, wrap: true),
-                            Ui.T(_m.Sign?.Issuer + (Details.RevokedOn is { } d ? " · preklican " + d : " · preklican"), p.Err, 12, wrap: true)
+                            Ui.T(Details.Usable.FirstOrDefault(r => r.Id == Details.Selected)?.Title ?? _model.Sign?.Signer ?? "", p.Fg, 13, FontWeight.SemiBold, wrap: true),
+                            Ui.T(_model.Sign?.Issuer + (Details.RevokedOn is { } d ? " · preklican " + d : " · preklican"), p.Err, 12, wrap: true)
                         }
                     }, p.ErrBg, p.ErrBg, 1, 10));
                 // Choosing another certificate raises RetryClicked first, then dismisses this
@@ -286,7 +286,7 @@ public sealed class TintaWindow : Window
                 Foot(s, p, Ui.Btn("V redu", p, true, Dismiss));
                 break;
             default:
-                Center(s, p, Ui.Cross, p.Err, p.ErrBg, UiText.FailedTitle, _m.Message ?? "Dokument ni podpisan.", null);
+                Center(s, p, Ui.Cross, p.Err, p.ErrBg, UiText.FailedTitle, _model.Message ?? "Dokument ni podpisan.", null);
                 ErrorFoot(s, p);
                 break;
         }
@@ -295,7 +295,7 @@ public sealed class TintaWindow : Window
     private void ErrorFoot(StackPanel s, Palette p)
     {
         // Without a session there is nothing to retry against, so only Close is offered.
-        if (_m.Session == null)
+        if (_model.Session == null)
             Foot(s, p, Ui.Btn("Zapri", p, true, Dismiss));
         else
             Foot(s, p, Ui.Btn("Zapri", p, false, Dismiss), Ui.Btn("Izberi drug certifikat", p, true, () => { RetryClicked?.Invoke(); Dismiss(); }));
@@ -305,7 +305,7 @@ public sealed class TintaWindow : Window
 
     private Control OriginPlate(Palette p, bool full)
     {
-        var raw = _m.Origin ?? "";
+        var raw = _model.Origin ?? "";
         var (scheme, host) = OriginText.Split(raw);
         // In consent display the scheme is part of the decision.
         if (full && Uri.TryCreate(raw, UriKind.Absolute, out var u))
@@ -331,17 +331,17 @@ public sealed class TintaWindow : Window
     {
         var fp = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         fp.Children.Add(Ui.T("Prstni odtis", p.Fg2, 12));
-        fp.Children.Add(Ui.Chip(_m.Sign?.Fingerprint ?? "", p.Primary, p.Origin, mono: true));
+        fp.Children.Add(Ui.Chip(_model.Sign?.Fingerprint ?? "", p.Primary, p.Origin, mono: true));
         fp.Children.Add(Ui.T(UiText.SameAsPage, p.Fg2, 12));
         // Without a fingerprint a note says it will appear after a certificate is picked, instead
         // of an empty chip.
-        Control fpRow = string.IsNullOrEmpty(_m.Sign?.Fingerprint)
+        Control fpRow = string.IsNullOrEmpty(_model.Sign?.Fingerprint)
             ? new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children =
               { Ui.T("Prstni odtis", p.Fg2, 12), Ui.T(UiText.MarkAfterChoice, p.Fg2, 12, wrap: true) } }
             : fp;
         // Several documents under one PIN name every file; for one document its name is enough.
         object label;
-        var all = _m.Sign?.Documents;
+        var all = _model.Sign?.Documents;
         // A list of documents means one PIN covers several files; each file name is listed in a
         // scroll area of limited height.
         if (all != null)
@@ -350,7 +350,7 @@ public sealed class TintaWindow : Window
             foreach (var f in all) files.Children.Add(Ui.T(f, p.Fg2, 12, wrap: true));
             label = new StackPanel { Spacing = 6, Children =
             {
-                Ui.T(_m.Sign!.DocumentLabel, p.Fg, compact ? 13 : 14, FontWeight.Bold, wrap: true),
+                Ui.T(_model.Sign!.DocumentLabel, p.Fg, compact ? 13 : 14, FontWeight.Bold, wrap: true),
                 new ScrollViewer { MaxHeight = compact ? 120 : 180, Content = files },
                 Ui.T("PIN vnesete enkrat za vse dokumente.", p.Fg2, 12, wrap: true),
             } };
@@ -358,7 +358,7 @@ public sealed class TintaWindow : Window
         else
             label = new StackPanel { Spacing = 4, Children =
             {
-                Ui.T(_m.Sign?.DocumentLabel ?? "", p.Fg, compact ? 13 : 14, FontWeight.Bold, wrap: true),
+                Ui.T(_model.Sign?.DocumentLabel ?? "", p.Fg, compact ? 13 : 14, FontWeight.Bold, wrap: true),
                 fpRow,
             } };
         var body = new StackPanel
@@ -372,7 +372,7 @@ public sealed class TintaWindow : Window
     /// <summary>When nothing usable is listed, the signing screen can still name the signer the page sent.</summary>
     private IReadOnlyList<CertRow> Single()
     {
-        var v = _m.Sign;
+        var v = _model.Sign;
         // With no sign request there is nothing to name, so the list is empty and the loop in Sign
         // adds no rows.
         return v == null
@@ -467,7 +467,7 @@ public sealed class TintaWindow : Window
         // The detail's first part before " · " is shown, so a detail such as "Issuer · expiry"
         // yields just "Issuer".
         if (row != null) return row.Title + " · " + row.Detail.Split(" · ")[0];
-        return (_m.Sign?.Signer ?? "") + " · " + (_m.Sign?.Issuer ?? "");
+        return (_model.Sign?.Signer ?? "") + " · " + (_model.Sign?.Issuer ?? "");
     }
 
     private static void Center(StackPanel s, Palette p, string glyph, Color fg, Color bg,
@@ -500,7 +500,7 @@ public sealed class TintaWindow : Window
             // On the PIN screen the click always goes through, because the PIN itself is read by
             // the ConfirmClicked handler through PinText; on the pair and sign screens it is gated
             // on the model's CanConfirm as well as the button's enabled state.
-            if (_m.State == ViewState.EnterPin || _m.CanConfirm)
+            if (_model.State == ViewState.EnterPin || _model.CanConfirm)
                 ConfirmClicked?.Invoke();
         });
         _confirm.IsDefault = def;

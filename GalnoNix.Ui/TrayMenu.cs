@@ -34,7 +34,7 @@ public static class TrayMenu
             ? [new("Ni podpisov", null)]
             : [..recent.Select(r =>
             {
-                var (name, site) = OriginText.Split(r.Origin);
+                var (_, site) = OriginText.Split(r.Origin);
                 return new TrayItem($"{r.DocumentLabel} – {site} · {r.Time.ToLocalTime():d. M. HH:mm} · {UiText.Outcome(r.Outcome)}", null);
             })];
 

@@ -117,10 +117,10 @@ public sealed partial class Pkcs11Module : IDisposable {
     /// <summary>One attribute value as <c>ulong</c>, for ULONG-typed
     /// attributes such as CKA_CLASS and CKA_VALUE_LEN. Returns null when the
     /// attribute is missing or has an unexpected width.</summary>
-    public ulong? ULongAttribute(ulong s, ulong obj, uint type) {
+    public ulong? ULongAttribute(ulong session, ulong obj, uint type) {
         // The width is checked because a ULONG attribute may come back as 4 or 8 bytes depending
         // on the module.
-        var bytes = Attribute(s, obj, type);
+        var bytes = Attribute(session, obj, type);
         if (bytes is null) return null;
         return bytes.Length switch {
             4 => BitConverter.ToUInt32(bytes),

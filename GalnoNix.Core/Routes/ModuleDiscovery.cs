@@ -149,20 +149,20 @@ public static class ModuleDiscovery
     {
         // The result always uses '\' as separator, since these helpers serve only the Windows
         // list; trailing slashes are trimmed so "C:\Windows\System32\" yields one separator.
-        string P(string f) => system32.TrimEnd('\\', '/') + "\\" + f;
-        string PF(string f) => programFiles.TrimEnd('\\', '/') + "\\" + f;
+        string InSystem32(string f) => system32.TrimEnd('\\', '/') + "\\" + f;
+        string InProgramFiles(string f) => programFiles.TrimEnd('\\', '/') + "\\" + f;
 
         if (os == Os.Windows)
         {
-            yield return PF(@"Personal\bin64\personal64.dll");
-            yield return PF(@"Personal\bin\personal.dll");
-            yield return P("eTPKCS11.dll");                                           // Aladdin
-            yield return P("IDPrimePKCS1164.dll");                                    // SafeNet / IDPrime
-            yield return PF(@"SafeNet\Authentication\SAC\x64\IDPrimePKCS1164.dll");
-            yield return PF(@"Gemalto\IDGo 800 PKCS#11\IDPrimePKCS1164.dll");
-            yield return P("IDPrimePKCS11.dll");
-            yield return P("asepkcs.dll");
-            yield return PF(@"OpenSC Project\OpenSC\pkcs11\opensc-pkcs11.dll");       // OpenSC
+            yield return InProgramFiles(@"Personal\bin64\personal64.dll");
+            yield return InProgramFiles(@"Personal\bin\personal.dll");
+            yield return InSystem32("eTPKCS11.dll");                                           // Aladdin
+            yield return InSystem32("IDPrimePKCS1164.dll");                                    // SafeNet / IDPrime
+            yield return InProgramFiles(@"SafeNet\Authentication\SAC\x64\IDPrimePKCS1164.dll");
+            yield return InProgramFiles(@"Gemalto\IDGo 800 PKCS#11\IDPrimePKCS1164.dll");
+            yield return InSystem32("IDPrimePKCS11.dll");
+            yield return InSystem32("asepkcs.dll");
+            yield return InProgramFiles(@"OpenSC Project\OpenSC\pkcs11\opensc-pkcs11.dll");    // OpenSC
         }
         else if (os == Os.MacOS)
         {

@@ -120,7 +120,7 @@ public sealed class Pkcs11Route(string name,
                         // Relogin reads the token flags again so that BeforeLogin sees the current
                         // PIN-lock state.
                         return SignWithKey(mod, session, keys[0], entry, data, hash,
-                            relogin: () => Login(mod, session, mod.TokenInfo(slot).Item2,
+                            relogin: () => Login(mod, session, mod.TokenInfo(slot).Flags,
                                                  label, entry, pin, slot));
                     } finally { mod.CloseSession(session); }
                 }
@@ -176,16 +176,16 @@ public sealed class Pkcs11Route(string name,
                                 "key has CKA_ALWAYS_AUTHENTICATE");
 
                         var signatures = new List<byte[]>(data.Count);
-                        foreach (var digestInfo in data)
+                        foreach (var toBeSigned in data)
                             signatures.Add(SignWithKey(mod, session, keys[0], entry,
-                                digestInfo, hash,
+                                toBeSigned, hash,
                                 relogin: () => {
                                     // Throws rather than asking for the PIN again, so the caller
                                     // can fall back to signing one item at a time.
                                     if (loggedIn)
                                         throw new SignException(SignError.PinPerSignature,
                                             "token logged out between signatures");
-                                    Login(mod, session, mod.TokenInfo(slot).Item2,
+                                    Login(mod, session, mod.TokenInfo(slot).Flags,
                                           label, entry, pin, slot);
                                     loggedIn = true;
                                 }));
@@ -264,7 +264,7 @@ public sealed class Pkcs11Route(string name,
     static uint FlagsAfterLogin(Pkcs11Module mod, ulong slot) {
         // Zero flags make TriesLeft null, so a failed read shows as wrong PIN with an unknown try
         // count.
-        try { return mod.TokenInfo(slot).Item2; } catch (Pkcs11Exception) { return 0; }
+        try { return mod.TokenInfo(slot).Flags; } catch (Pkcs11Exception) { return 0; }
     }
 
     static byte[] SignWithKey(Pkcs11Module mod, ulong session,
@@ -272,13 +272,13 @@ public sealed class Pkcs11Route(string name,
                               byte[] data, HashAlgorithmName hash, Action relogin) {
         // Any certificate without an RSA public key is treated as ECDSA.
         using var rsa = entry.Certificate.GetRSAPublicKey();
-        var bits = rsa is not null;
+        var isRsa = rsa is not null;
         // RSA: CKM_RSA_PKCS wants the DigestInfo block as its input;
         // ECDSA: CKM_ECDSA wants the bare hash.
-        var input = bits ? SignatureFormat.DigestInfo(hash, data)
-                         : SignatureFormat.Hash(hash, data);
-        var mechanism = bits ? Pkcs11Module.CKM_RSA_PKCS
-                             : Pkcs11Module.CKM_ECDSA;
+        var input = isRsa ? SignatureFormat.DigestInfo(hash, data)
+                          : SignatureFormat.Hash(hash, data);
+        var mechanism = isRsa ? Pkcs11Module.CKM_RSA_PKCS
+                              : Pkcs11Module.CKM_ECDSA;
         byte[] signature;
         try {
             signature = mod.Sign(session, key, mechanism, input);
@@ -293,6 +293,6 @@ public sealed class Pkcs11Route(string name,
             throw new SignException(SignError.DeviceMissing, ex.Message);
         }
         // PKCS#11 ECDSA yields r||s; the rest of the pipeline expects DER.
-        return bits ? signature : SignatureFormat.EcdsaRawToDer(signature);
+        return isRsa ? signature : SignatureFormat.EcdsaRawToDer(signature);
     }
 }

@@ -13,25 +13,25 @@ public sealed class ChoiceSessions(TimeProvider time)
         public bool Taken { get; set; }
     }
 
-    private readonly ConcurrentDictionary<string, Choice> _c = new();
+    private readonly ConcurrentDictionary<string, Choice> _choices = new();
 
     public void Add(string id, string origin, string label, string certificateId, string? documentSha256)
     {
         // Expired entries are removed only here, so the dictionary never grows past what was added
         // in the last Lifetime.
-        foreach (var (k, c) in _c)
+        foreach (var (k, c) in _choices)
             if (Expired(c))
-                _c.TryRemove(k, out _);
+                _choices.TryRemove(k, out _);
         // Adding with an existing id replaces the earlier choice and clears its Taken flag.
-        _c[id] = new(origin, label, certificateId, documentSha256?.ToLowerInvariant(), time.GetUtcNow());
+        _choices[id] = new(origin, label, certificateId, documentSha256?.ToLowerInvariant(), time.GetUtcNow());
     }
 
-    public bool Owns(string id, string origin) => _c.TryGetValue(id, out var c) && c.Origin == origin && !Expired(c);
+    public bool Owns(string id, string origin) => _choices.TryGetValue(id, out var c) && c.Origin == origin && !Expired(c);
 
     /// <summary>Preverja in porabi žeton ter hkrati zaklene podatke za sejo (en dialog na žeton).</summary>
     public bool Take(string id, string origin, string label, string certificateId, string? documentSha256)
     {
-        if (!_c.TryGetValue(id, out var c) || Expired(c)) return false;
+        if (!_choices.TryGetValue(id, out var c) || Expired(c)) return false;
         // The lock on the record makes checking and setting Taken one step, so two callers racing
         // for the same id can't both succeed.
         lock (c)

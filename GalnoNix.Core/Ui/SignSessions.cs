@@ -24,7 +24,7 @@ public sealed class SignSessions(TimeProvider time)
             new(TaskCreationOptions.RunContinuationsAsynchronously);
     }
 
-    private readonly ConcurrentDictionary<string, Session> _s = new();
+    private readonly ConcurrentDictionary<string, Session> _sessions = new();
 
     /// <summary>Told of every result taken, with its session id.</summary>
     public event Action<string, SignResult>? Reported;
@@ -33,13 +33,13 @@ public sealed class SignSessions(TimeProvider time)
     public string Open(string origin)
     {
         var id = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
-        _s[id] = new Session(origin);
+        _sessions[id] = new Session(origin);
         return id;
     }
 
     public ResultReport Report(string sessionId, string origin, string? outcome, string? message)
     {
-        if (!_s.TryGetValue(sessionId, out var s) || s.Origin != origin) return ResultReport.Unknown;
+        if (!_sessions.TryGetValue(sessionId, out var s) || s.Origin != origin) return ResultReport.Unknown;
         if (SignOutcomes.Parse(outcome) is not { } o) return ResultReport.Invalid;
         var r = new SignResult(o, message ?? "");
         if (!s.Result.TrySetResult(r)) return ResultReport.Repeated;
@@ -51,7 +51,7 @@ public sealed class SignSessions(TimeProvider time)
     /// passes first (or the session is unknown).</summary>
     public async Task<SignResult?> WaitAsync(string sessionId, TimeSpan timeout)
     {
-        if (!_s.TryGetValue(sessionId, out var s)) return null;
+        if (!_sessions.TryGetValue(sessionId, out var s)) return null;
         using var cancel = new CancellationTokenSource();
         var delay = Task.Delay(timeout, time, cancel.Token);
         var first = await Task.WhenAny(s.Result.Task, delay);
