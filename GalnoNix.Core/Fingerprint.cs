@@ -9,6 +9,6 @@ public static class Fingerprint
     /// eight characters or containing anything but hex digits there.</summary>
     public static string? Format(string? sha256Hex) =>
         sha256Hex is { Length: >= 8 } s && s[..8].All(Uri.IsHexDigit)
-            ? $"{s[..8][..4]} {s[..8][4..]}".ToUpperInvariant()
+            ? $"{s[..4]} {s[4..8]}".ToUpperInvariant()
             : null;
 }

@@ -30,7 +30,7 @@ public static class LocalTls
         rootCreated = false;
         legacyRoot = null;
         X509Certificate2? existingRoot = File.Exists(rootPfx)
-            ? X509CertificateLoader.LoadPkcs12FromFile(rootPfx, (string?)null,
+            ? X509CertificateLoader.LoadPkcs12FromFile(rootPfx, null,
                 X509KeyStorageFlags.Exportable)
             : null;
         // A legacy root is not reused even if still valid, so the caller always gets a new root
@@ -72,7 +72,7 @@ public static class LocalTls
         // different key.
         if (!rootCreated && File.Exists(serverPfx))
         {
-            var current = X509CertificateLoader.LoadPkcs12FromFile(serverPfx, (string?)null,
+            var current = X509CertificateLoader.LoadPkcs12FromFile(serverPfx, null,
                 X509KeyStorageFlags.DefaultKeySet);
             // Reused only with more than 30 days left and issued by the current root subject;
             // otherwise reissued.

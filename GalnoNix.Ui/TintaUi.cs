@@ -1,5 +1,5 @@
 using System.Text;
-using global::Avalonia.Threading;
+using Avalonia.Threading;
 using GalnoNix.Core.Cards;
 using GalnoNix.Core.Routes;
 using GalnoNix.Core.Ui;
@@ -10,7 +10,7 @@ public sealed class TintaUi : IWindowUi
 {
     public static readonly TimeSpan ResultTimeout = TimeSpan.FromSeconds(60);
 
-    private readonly Func<string, TimeSpan, Task<GalnoNix.Core.Ui.SignResult?>> _waitResult;
+    private readonly Func<string, TimeSpan, Task<SignResult?>> _waitResult;
     private TintaWindow? _window;
     private byte[]? _pin;
     private readonly Action<string> _log;
@@ -22,7 +22,7 @@ public sealed class TintaUi : IWindowUi
     public event Action<bool>? BusyChanged;
 
     public TintaUi(TimeProvider time,
-        Func<string, TimeSpan, Task<GalnoNix.Core.Ui.SignResult?>> waitResult,
+        Func<string, TimeSpan, Task<SignResult?>> waitResult,
         Action<string>? log = null)
     {
         _waitResult = waitResult;
@@ -127,7 +127,7 @@ public sealed class TintaUi : IWindowUi
     // Revoked cache is in-memory only.
     private void Follow(string sessionId, string certId) => _ = Task.Run(async () =>
     {
-        GalnoNix.Core.Ui.SignResult? r = null;
+        SignResult? r = null;
         try { r = await _waitResult(sessionId, ResultTimeout); } catch (Exception e) { _log($"choice wait failed: {e.Message}"); }
         // Only a revoked outcome is remembered, and only by certificate id, so later lists mark
         // that certificate unusable.
@@ -165,7 +165,7 @@ public sealed class TintaUi : IWindowUi
         OnUi(Model.Signed);
         _ = Task.Run(async () =>
         {
-            GalnoNix.Core.Ui.SignResult? r = null;
+            SignResult? r = null;
             try { r = await _waitResult(sessionId, ResultTimeout); }
             catch (Exception e) { _log($"result wait failed, window shows 'poslano': {e.Message}"); }
             OnUi(() => Model.Result(r));

@@ -39,7 +39,7 @@ public sealed class TintaWindow : Window
         using (var s = Avalonia.Platform.AssetLoader.Open(new Uri("avares://GalnoNix.Ui/Assets/app-icon-64.png"))) Icon = new WindowIcon(s);
         Width = 460; SizeToContent = SizeToContent.Height; CanResize = false; Topmost = true; ShowInTaskbar = true;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Escape) { e.Handled = true; Dismiss(); } };
+        KeyDown += (_, e) => { if (e.Key == Key.Escape) { e.Handled = true; Dismiss(); } };
         // While the model still counts the window as open, closing is cancelled and routed through
         // Dismiss, so the model's own Close or Escape decides when the window actually goes.
         Closing += (_, e) => { if (_model.IsOpen) { e.Cancel = true; Dismiss(); } };
@@ -181,7 +181,7 @@ public sealed class TintaWindow : Window
             Padding = new Thickness(10, 6), Background = Ui.B(p.Card), Foreground = Ui.B(p.Fg),
             BorderBrush = Ui.B(bad ? p.Err : p.SelBorder) };
         // Enter in the PIN box sends the PIN directly, without waiting for the default button.
-        _pin.KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Enter) { e.Handled = true; ConfirmClicked?.Invoke(); } };
+        _pin.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; ConfirmClicked?.Invoke(); } };
         s.Children.Add(_pin);
         // The bad-PIN screen shows the remaining tries as a warning and offers a retry in place of
         // the sign button.
@@ -340,7 +340,7 @@ public sealed class TintaWindow : Window
               { Ui.T("Prstni odtis", p.Fg2, 12), Ui.T(UiText.MarkAfterChoice, p.Fg2, 12, wrap: true) } }
             : fp;
         // Several documents under one PIN name every file; for one document its name is enough.
-        object label;
+        Control label;
         var all = _model.Sign?.Documents;
         // A list of documents means one PIN covers several files; each file name is listed in a
         // scroll area of limited height.
@@ -364,7 +364,7 @@ public sealed class TintaWindow : Window
         var body = new StackPanel
         {
             Orientation = Orientation.Horizontal, Spacing = 12,
-            Children = { Ui.Pdf(), (Control)label }
+            Children = { Ui.Pdf(), label }
         };
         return card ? Ui.Card(body, p.Card, p.Line) : body;
     }

@@ -58,8 +58,7 @@ public static class ChainLinker
             // Reading the DER directly gives the exact signed TBSCertificate bytes, so no
             // re-encoding can change what is verified.
             var reader = new AsnReader(child.RawData, AsnEncodingRules.DER).ReadSequence(); // Certificate
-            var tbsRange = reader.ReadEncodedValue();                                        // verbatim
-            var tbs = tbsRange.ToArray();
+            var tbs = reader.ReadEncodedValue().ToArray();                                   // verbatim
             var sigAlg = reader.ReadSequence();
             var sigOid = sigAlg.ReadObjectIdentifier();
             var sig = reader.ReadBitString(out _);

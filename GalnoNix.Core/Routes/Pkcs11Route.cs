@@ -27,7 +27,7 @@ public sealed class Pkcs11Route(string name,
     /// PKCS#11 attribute type read in SignMany; a first byte that is nonzero means each signature
     /// needs its own login.
     /// </summary>
-    public const uint CKA_ALWAYS_AUTHENTICATE = 514; // 0x202
+    public const uint CKA_ALWAYS_AUTHENTICATE = 0x00000202;
 
     public IEnumerable<CertificateEntry> List() {
         var found = new List<CertificateEntry>();

@@ -15,14 +15,7 @@ public static class SignatureFormat
             : h == HashAlgorithmName.SHA384 ? (Convert.FromHexString("3041300d060960864801650304020205000430"), SHA384.HashData(data))
             : (Convert.FromHexString("3051300d060960864801650304020305000440"), SHA512.HashData(data));
         // The output is the prefix followed by the digest: for SHA-256, 19 + 32 = 51 bytes.
-        var outBuf = new byte[prefix.Length + digest.Length];
-        int offset = 0; var span = new Span<byte>(outBuf); var prefixSpan = new ReadOnlySpan<byte>(prefix);
-        prefixSpan.CopyTo(span.Slice(offset, prefixSpan.Length));
-        offset += prefixSpan.Length;
-        var digestSpan = new ReadOnlySpan<byte>(digest);
-        digestSpan.CopyTo(span.Slice(offset, digestSpan.Length));
-        offset += digestSpan.Length;
-        return outBuf;
+        return [.. prefix, .. digest];
     }
 
     public static byte[] Hash(HashAlgorithmName h, byte[] data)

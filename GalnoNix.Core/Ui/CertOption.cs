@@ -1,5 +1,3 @@
-using GalnoNix.Core;
-
 namespace GalnoNix.Core.Ui;
 
 /// <summary>One row of the certificate picker, from any store.</summary>
