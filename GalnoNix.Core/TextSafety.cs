@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 
 namespace GalnoNix.Core;
@@ -14,20 +15,20 @@ public static class TextSafety
         foreach (var r in text.EnumerateRunes())
         {
             var c = Rune.GetUnicodeCategory(r);
-            bool ok = c == System.Globalization.UnicodeCategory.SpaceSeparator
+            bool ok = c == UnicodeCategory.SpaceSeparator
                 || Rune.IsLetterOrDigit(r)
-                || c is System.Globalization.UnicodeCategory.NonSpacingMark
-                    or System.Globalization.UnicodeCategory.SpacingCombiningMark
-                    or System.Globalization.UnicodeCategory.ConnectorPunctuation
-                    or System.Globalization.UnicodeCategory.DashPunctuation
-                    or System.Globalization.UnicodeCategory.OpenPunctuation
-                    or System.Globalization.UnicodeCategory.ClosePunctuation
-                    or System.Globalization.UnicodeCategory.InitialQuotePunctuation
-                    or System.Globalization.UnicodeCategory.FinalQuotePunctuation
-                    or System.Globalization.UnicodeCategory.OtherPunctuation;
+                || c is UnicodeCategory.NonSpacingMark
+                    or UnicodeCategory.SpacingCombiningMark
+                    or UnicodeCategory.ConnectorPunctuation
+                    or UnicodeCategory.DashPunctuation
+                    or UnicodeCategory.OpenPunctuation
+                    or UnicodeCategory.ClosePunctuation
+                    or UnicodeCategory.InitialQuotePunctuation
+                    or UnicodeCategory.FinalQuotePunctuation
+                    or UnicodeCategory.OtherPunctuation;
             if (ok)
             {
-                var normalised = c == System.Globalization.UnicodeCategory.SpaceSeparator ? " " : r.ToString();
+                var normalised = c == UnicodeCategory.SpaceSeparator ? " " : r.ToString();
                 // max counts UTF-16 chars; a rune that would exceed it stops output, never
                 // splitting a surrogate pair.
                 if (sb.Length + normalised.Length > max) break;

@@ -152,9 +152,9 @@ public sealed class MacSecurityNative : IMacIdentitySource
             owned.Add(query);
 
             // result is released by the inner finally, so it is never added to owned.
-            int rc2 = SecItemCopyMatching(query, out var result);
-            if (rc2 == -25300) return false;                                     // errSecItemNotFound
-            if (rc2 != 0) throw new MacSecurityException(rc2, "SecItemCopyMatching");
+            int status = SecItemCopyMatching(query, out var result);
+            if (status == -25300) return false;                                  // errSecItemNotFound
+            if (status != 0) throw new MacSecurityException(status, "SecItemCopyMatching");
             try
             {
                 // Handles both an array result and a single identity object.
@@ -260,16 +260,16 @@ public sealed class MacSecurityNative : IMacIdentitySource
                 Addr(cf, "kCFTypeDictionaryKeyCallBacks"), Addr(cf, "kCFTypeDictionaryValueCallBacks"));
             owned.Add(query);
 
-            int rc2 = SecItemCopyMatching(query, out var result2);
-            if (rc2 == -25300) return result;                               // errSecItemNotFound
-            if (rc2 != 0) throw new MacSecurityException(rc2, "SecItemCopyMatching");
+            int status = SecItemCopyMatching(query, out var matches);
+            if (status == -25300) return result;                            // errSecItemNotFound
+            if (status != 0) throw new MacSecurityException(status, "SecItemCopyMatching");
             // Added only after success; a failed call leaves nothing to release.
-            owned.Add(result2);
-            bool many = CFGetTypeID(result2) == CFArrayGetTypeID();
-            nint n = many ? CFArrayGetCount(result2) : 1;
+            owned.Add(matches);
+            bool many = CFGetTypeID(matches) == CFArrayGetTypeID();
+            nint n = many ? CFArrayGetCount(matches) : 1;
             for (nint i = 0; i < n; i++)
             {
-                var item = many ? CFArrayGetValueAtIndex(result2, i) : result2;
+                var item = many ? CFArrayGetValueAtIndex(matches, i) : matches;
                 // Every item is a certificate, since the query asks only for the certificate
                 // class.
                 var data = SecCertificateCopyData(item);

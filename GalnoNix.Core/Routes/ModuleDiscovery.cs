@@ -13,13 +13,13 @@ namespace GalnoNix.Core.Routes;
 public static class ModuleDiscovery
 {
     private static string Home =>
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
+        Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
     public static IEnumerable<string> DefaultFirefoxRoots()
     {
         if (OperatingSystem.IsWindows())
             yield return Path.Combine(
-                System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 "Mozilla", "Firefox");
         else if (OperatingSystem.IsMacOS())
             yield return Path.Combine(Home, "Library", "Application Support", "Firefox");
@@ -76,8 +76,8 @@ public static class ModuleDiscovery
                     // IsRelative defaults to relative and values never leak into the next section.
                     path = null; isRelative = true;
                 }
-                else if (l.StartsWith("Path=", System.StringComparison.Ordinal)) path = l["Path=".Length..];
-                else if (l.StartsWith("IsRelative=", System.StringComparison.Ordinal)) isRelative = l["IsRelative=".Length..] != "0";
+                else if (l.StartsWith("Path=", StringComparison.Ordinal)) path = l["Path=".Length..];
+                else if (l.StartsWith("IsRelative=", StringComparison.Ordinal)) isRelative = l["IsRelative=".Length..] != "0";
             }
         }
 
@@ -99,8 +99,8 @@ public static class ModuleDiscovery
         {
             // On 64-bit Windows both variables can name the same folder; Distinct avoids yielding
             // one path twice, and unset variables are skipped.
-            foreach (var p in new[] { System.Environment.GetEnvironmentVariable("ProgramFiles"),
-                System.Environment.GetEnvironmentVariable("ProgramW6432") }.Where(p => p is not null).Distinct())
+            foreach (var p in new[] { Environment.GetEnvironmentVariable("ProgramFiles"),
+                Environment.GetEnvironmentVariable("ProgramW6432") }.Where(p => p is not null).Distinct())
                 yield return Path.Combine(p!, "Mozilla Firefox", "softokn3.dll");
         }
         else if (OperatingSystem.IsMacOS())
@@ -141,8 +141,8 @@ public static class ModuleDiscovery
     /// </summary>
     public static IEnumerable<string> DefaultPkcs11Paths() =>
         DefaultPkcs11PathsFor(OperatingSystem.IsWindows() ? Os.Windows : OperatingSystem.IsMacOS() ? Os.MacOS : Os.Linux,
-            OperatingSystem.IsWindows() ? System.Environment.GetFolderPath(System.Environment.SpecialFolder.System) : "",
-            OperatingSystem.IsWindows() ? (System.Environment.GetEnvironmentVariable("ProgramFiles") ?? @"C:\Program Files") : "");
+            OperatingSystem.IsWindows() ? Environment.GetFolderPath(Environment.SpecialFolder.System) : "",
+            OperatingSystem.IsWindows() ? (Environment.GetEnvironmentVariable("ProgramFiles") ?? @"C:\Program Files") : "");
 
     /// <summary>Known token middleware locations for the given OS.</summary>
     public static IEnumerable<string> DefaultPkcs11PathsFor(Os os, string system32, string programFiles)
@@ -192,7 +192,7 @@ public static class ModuleDiscovery
             var path = Path.Combine(db, "pkcs11.txt");
             if (File.Exists(path))
                 foreach (var line in File.ReadAllLines(path))
-                    if (line.StartsWith("library=", System.StringComparison.Ordinal) &&
+                    if (line.StartsWith("library=", StringComparison.Ordinal) &&
                         line["library=".Length..].Trim() is { Length: > 0 } lib)
                         yield return lib;
         }
@@ -215,9 +215,9 @@ public static class ModuleDiscovery
             var name = Path.GetFileName(path);
             // The match is on the file name alone and ignores case, so softokn3.dll and
             // libsoftokn3.so are both skipped.
-            if (name.Contains("softokn3", System.StringComparison.OrdinalIgnoreCase))
+            if (name.Contains("softokn3", StringComparison.OrdinalIgnoreCase))
                 continue;
-            if (name.Contains("nssckbi", System.StringComparison.OrdinalIgnoreCase))
+            if (name.Contains("nssckbi", StringComparison.OrdinalIgnoreCase))
                 continue;
 
             yield return new(path, null, $"pkcs11:{path}");
