@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace GalnoNix.Core.Ui;
 
 public sealed record RecentSignature(string DocumentLabel, string Origin, DateTimeOffset Time, SignOutcome Outcome);
@@ -61,7 +63,7 @@ public sealed class RecentSignatures
     private void Save()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
-        File.WriteAllText(_file, System.Text.Json.JsonSerializer.Serialize(_items, HelperOptions.Json));
+        File.WriteAllText(_file, JsonSerializer.Serialize(_items, HelperOptions.Json));
     }
 
     private static List<RecentSignature> Load(string file)
@@ -69,10 +71,10 @@ public sealed class RecentSignatures
         try
         {
             return File.Exists(file)
-                ? System.Text.Json.JsonSerializer.Deserialize<List<RecentSignature>>(File.ReadAllText(file),
+                ? JsonSerializer.Deserialize<List<RecentSignature>>(File.ReadAllText(file),
                     HelperOptions.Json) ?? []
                 : [];
         }
-        catch (System.Text.Json.JsonException) { return []; }
+        catch (JsonException) { return []; }
     }
 }
